@@ -1,0 +1,169 @@
+using MSAna.Utils;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace MSAna.Core
+{
+    /// <summary>
+    /// <para>
+    /// Container for storing <see cref="Spectrum"/> data in text format (.mgf).
+    /// <para/>
+    /// Class which aligns with <see cref="ISpectrumContainer"/>. When streamed, reads spectrum data from the added files into <see cref="AnnotatedSpectrum"/> format.
+    /// </para>
+    /// </summary>
+    public class TextSpectrumContainer : ISpectrumContainer
+    {
+        /// <summary>
+        /// Maps file index to path. The index becomes the fileID of every spectrum read from that
+        /// file.
+        /// </summary>
+        private readonly Dictionary<int, string> fileDict = new Dictionary<int, string>();
+
+        /// <summary>
+        /// Number of BEGIN IONS blocks read per ParseSpectra call.
+        /// </summary>
+        private static readonly int BATCH_SIZE = 10000;
+        private readonly MSAna.Utils.ILogger log = Logger.GetLogger();
+
+        /// <summary>
+        /// Throws FileLoadException wrapping the cause when the extension is not .MGF, the file is
+        /// empty or cannot be opened, or fileIndex is already registered.
+        /// </summary>
+        public List<SpectrumRecord> AddSpectrumFile(int fileIndex, string filePath)
+        {
+            // check if file is accessible
+            // add file to dictionary, throw exception otherwise
+            try
+            {
+                string ext = Path.GetExtension(filePath).ToUpper();
+                if (!supportedFormats.Any(ext.Contains))
+                {
+                    log.Error(string.Format("Spectrum file \"{0}\" is not in any supported format.", Path.GetFileName(filePath)));
+                    throw new ArgumentOutOfRangeException();
+                }
+
+                if (!CheckFileAccess(filePath))
+                {
+                    log.Error(string.Format("Cannot access spectrum file \"{0}\"", Path.GetFileName(filePath)));
+                    throw new System.IO.FileNotFoundException();
+                }
+                
+                fileDict.Add(fileIndex, filePath);
+            }
+            catch (Exception ex)
+            {
+                throw new FileLoadException("Issue while adding spectrum data file ", Path.GetFileName(filePath), ex);
+            }
+
+            // no meta index needed, return empty list
+            return new List<SpectrumRecord>();
+        }
+
+        public IDictionary<long, Spectrum> FetchSpectraByID(IEnumerable<long> IDs, CancellationToken token)
+        {
+            return new Dictionary<long, Spectrum>();
+        }
+
+        public void StreamSpectraByID(IEnumerable<long> IDs, BlockingCollection<Tuple<long,Spectrum>> collector, CancellationToken token)
+        {
+            IDs.Any();
+        }
+
+        /// <summary>
+        /// Reads files one after another. Stops without error on cancellation or once the collector
+        /// is marked complete.
+        /// </summary>
+        public void StreamAllSpectra(BlockingCollection<Tuple<long, Spectrum>> collector, CancellationToken token)
+        {
+            long spectrumCounter = 0;
+            string currFile = "";
+            ISpectrumParser currParser = null;
+
+            foreach (int key in fileDict.Keys)
+            {
+                currFile = fileDict[key];
+
+                // break loop if collection is closed
+                if (collector.IsAddingCompleted)
+                {
+                    break;
+                }
+
+                // if token, cancel operation
+                if (token.IsCancellationRequested)
+                {
+                    return;
+                }
+
+                try
+                {
+                    currParser = new ParserMGF(currFile, key, spectrumCounter);
+
+                    while (currParser != null && currParser.ParserIsActive())
+                    {
+                        // break loop if collection is closed
+                        if (collector.IsAddingCompleted || token.IsCancellationRequested)
+                        {
+                            break;
+                        }
+                        List<AnnotatedSpectrum> peaks = currParser.ParseSpectra(BATCH_SIZE, out int lastRead);
+
+                        foreach (AnnotatedSpectrum spec in peaks)
+                        {
+                            // Add waits while a bounded collector is full. If adding is completed
+                            // meanwhile, it throws, and that is logged and rethrown below.
+                            collector.Add(new Tuple<long, Spectrum>(spec.spectrumID, spec));
+                        }
+
+                        // The next file's parser starts from this counter. Adding lastRead + 1 per
+                        // batch keeps it above every ID this file used: one batch of 10000 blocks
+                        // from 0 uses 0–9999, and the next file starts at 10001.
+                        spectrumCounter = spectrumCounter + lastRead + 1;
+                    }
+                }
+                catch (Exception)
+                {
+                    log.Error(string.Format("Error while parsing spectrum file \"{0}\"", currFile));
+                    throw;
+                }
+                finally
+                {
+                    // Closes the file even when parsing throws or the loop breaks early.
+                    currParser?.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// True only if the file opens and holds at least one character; an empty file counts as
+        /// inaccessible.
+        /// </summary>
+        public bool CheckFileAccess(string file)
+        {
+            try
+            {
+                using (StreamReader sr = File.OpenText(file))
+                {
+                    if (sr.Peek() != -1)
+                    {
+                        return true;
+                    }
+                    return false;
+                }
+            }
+            catch
+            {
+                /* File cannot be Accessed */
+                return false;
+            }
+        }
+
+        static string[] supportedFormats = { ".MGF" };
+
+
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using MSAna.Utils;
+using Thermo.Magellan.BL.Processing;
+using Thermo.Magellan.BL.Processing.Interfaces;
+
+namespace ProteomeDiscoverer.AnaLibrarySearch
+{
+    /// <summary>
+    /// Adapts the search engine's ILogger calls onto the host node's message log and progress
+    /// display; every method forwards to the engine passed in, so it must be non-null.
+    /// </summary>
+    internal class PDLogger : ILogger {
+
+        private AnaLibrarySearch engine;
+
+        public PDLogger(AnaLibrarySearch engine) {
+            this.engine = engine;
+        }
+        public void Debug(string msg) {
+            engine.SendAndLogVerboseMessage(MessageLevel.Debug, msg);
+        }
+
+        public void Info(string msg) {
+            // Info uses the plain log call, unlike the levelled verbose calls.
+            engine.SendAndLogMessage(msg);
+        }
+
+        public void Warn(string msg) {
+            engine.SendAndLogVerboseMessage(MessageLevel.Warning, msg);
+
+        }
+
+        public void Error(string msg) {
+            engine.SendAndLogVerboseMessage(MessageLevel.Error, msg);
+        }
+        public void Temp(string msg) {
+            engine.SendAndLogTemporaryMessage(msg);
+        }
+
+        public void Progress(string msg, double fraction) {
+            // Argument order is swapped: the host takes the fraction first, then the message.
+            engine.ReportSingleStepProgress(fraction, msg);
+        }
+    }
+}
