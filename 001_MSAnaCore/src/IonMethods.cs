@@ -1,4 +1,7 @@
 using MSAna.Utils;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace MSAna.Core
 {
@@ -43,6 +46,54 @@ namespace MSAna.Core
                 default:
                     return 0.0;
             }
+        }
+
+        /// <summary>
+        /// Expands option strings into ion kinds. "all ions" adds every enum member, the group
+        /// names add fixed sets, and any other string must match a member name exactly, case
+        /// included, or it is skipped. Duplicates are kept.
+        /// </summary>
+        public static List<Ion> GetIonsFromList(IEnumerable<string> ionstrings, MStype fragmentation)
+        {
+            var result = new List<Ion>(ionstrings.Count());
+            foreach (var ionstring in ionstrings)
+            {
+                if (string.Equals(ionstring, "all ions"))
+                {
+                    foreach (Ion anno in Enum.GetValues(typeof(Ion)))
+                    {
+                        result.Add(anno);
+                    }
+                }
+                else if (string.Equals(ionstring, "standard ions"))
+                {
+                    switch (fragmentation)
+                    {
+                        case MStype.HCD:
+                            result.Add(Ion.y);
+                            result.Add(Ion.b);
+                            result.Add(Ion.intern);
+                            break;
+
+                        case MStype.CID:
+                            result.Add(Ion.y);
+                            break;
+                    }
+                }
+                else if (string.Equals(ionstring, "internal fragments"))
+                {
+                    result.Add(Ion.intern);
+                }
+                else
+                {
+                    if (Enum.TryParse<Ion>(ionstring, false, out Ion tmp))
+                    {
+                        result.Add(tmp);
+                    }
+                }
+            }
+
+            return result;
         }
     }
 

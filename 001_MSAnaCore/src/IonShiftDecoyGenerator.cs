@@ -39,7 +39,7 @@ namespace MSAna.Core
         List<Task> outputTasks;
 
         //Data queue setting
-        BlockingCollection<AnnotatedSpectrum> InputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
+        BlockingCollection<Tuple<long, Spectrum>> InputQueueLib = new BlockingCollection<Tuple<long, Spectrum>>();
 
         BlockingCollection<AnnotatedSpectrum> OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
 
@@ -50,8 +50,14 @@ namespace MSAna.Core
             this.fragmentTolerance = fragmentTolerance;
         }
 
+        //Decoy file name suffix, e.g. "_20PPM_IONSHIFT"
+        public string GetDecoyFileIdentifier()
+        {
+            return "_" + Math.Round(fragmentTolerance.Value) + fragmentTolerance.Unit.ToUpper() + "_ION" + DECOY_IDENTIFIER.TrimEnd('_');
+        }
+
         //The decoy method
-        public void CreateDecoyLibrary(string pathToWrite, ISpectrumLibraryDataAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
+        public void CreateDecoyLibrary(string pathToWrite, SQLiteSpectrumAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
         {
             pathToWriteLib = pathToWrite;
             // The CSV path comes from replacing ".msp" in the library path, so a path without
@@ -397,11 +403,11 @@ namespace MSAna.Core
         {
             // processTasks is appended from this thread only. The main thread waits on it after
             // input completes, when this loop has ended.
-            foreach (var spectrum in InputQueueLib.GetConsumingEnumerable())
+            foreach (var pair in InputQueueLib.GetConsumingEnumerable())
             {
                 processTasks.Add(Task.Factory.StartNew(() =>
                 {
-                    ConstructDecoySpectrum(spectrum, fragmentTolerance, OutputQueueLib, OutputQueueCsv);
+                    ConstructDecoySpectrum((AnnotatedSpectrum)pair.Item2, fragmentTolerance, OutputQueueLib, OutputQueueCsv);
                 }, alltaskToken.Token));
             }
         }

@@ -157,9 +157,9 @@ namespace MSAna.Core {
 
                             List<int> positions = new List<int>();
 
-                            if(mod.Position == Modification.ModPosition.PeptideNTerm) {
+                            if(mod.Position == Modification.ModPosition.NTerm) {
                                 positions.Add(0);
-                            } else if (mod.Position == Modification.ModPosition.PeptideCTerm) {
+                            } else if (mod.Position == Modification.ModPosition.CTerm) {
                                 positions.Add(originalPeptide.Length - 1);
                             } else {
                                 // Range(0, Length-1) yields positions 0..Length-2, so the last
@@ -772,15 +772,12 @@ namespace MSAna.Core {
                     }
                     previousCounts = counts;
 
-                    Console.WriteLine("n= " + n);
                     KendallTauTable[n] = new double[rowLength];
                     BigInteger cumulative = 0;
                     for (int q = 0; q < rowLength; q++) {
                         cumulative = BigInteger.Add(cumulative, previousCounts[q]);
                         KendallTauTable[n][q] = (double)cumulative / (double)factorial;
-                        Console.Write(KendallTauTable[n][q] + " ");
                     }
-                    Console.WriteLine();
                 }
             }
         }

@@ -92,7 +92,7 @@ namespace MSAna.Core
 
                             spectrum = new AnnotatedSpectrum
                             {
-                                fileID = fileIndex,
+                                libraryID = fileIndex,
                                 spectrumID = spectrumIndex
                             };
                             // Advanced for every block, kept or not, so IDs stay unique across
@@ -122,6 +122,7 @@ namespace MSAna.Core
                         {
                             int pos = line.IndexOf("=");
                             string title = line.Substring(pos + 1);
+                            spectrum.Title = title;
                             if (line.ToUpper().Contains("SCAN"))
                             {
                                 // Takes the digits after "SCAN", one optional character, and ':',
@@ -440,9 +441,9 @@ namespace MSAna.Core
                                     // C-terminal-any modifications are never chosen here.
                                     // Any-N-terminus ones are chosen only on the first token,
                                     // which is always '<'.
-                                    if (mod.CheckSite(acid) && mod.Position != Modification.ModPosition.CTerminusAny)
+                                    if (mod.CheckSite(AminoAcid.GetAA(acid)) && mod.Position != Modification.ModPosition.CTerm)
                                     {
-                                        if (mod.Position != Modification.ModPosition.AnyNTerminus || i <= 0)
+                                        if (mod.Position != Modification.ModPosition.NTerm || i <= 0)
                                         {
                                             if (mod.Unimod < tempUnimod)
                                             {

@@ -33,6 +33,11 @@ namespace MSAna.Core
                 NeutralLosses = new HashSet<Tuple<string, double>>(neutrallosses);
         }
 
+        public PeakAnnotation(Ion ion, byte start, byte end, byte charge, byte c13)
+            : this(ion, start, end, charge, c13, null)
+        {
+        }
+
         public PeakAnnotation(PeakAnnotation p, IEnumerable<Tuple<string, double>> newlosses)
         {
             Type = p.Type;

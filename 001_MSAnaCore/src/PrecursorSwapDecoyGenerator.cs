@@ -52,7 +52,15 @@ namespace MSAna.Core
             this.performPeakShift = performPeakShift;
         }
 
-        public void CreateDecoyLibrary(string pathToWrite, ISpectrumLibraryDataAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
+        /// <summary>
+        /// Decoy file name suffix, "_PRECURSORSWAP".
+        /// </summary>
+        public string GetDecoyFileIdentifier()
+        {
+            return "_PRECURSOR" + DECOY_IDENTIFIER.TrimEnd('_');
+        }
+
+        public void CreateDecoyLibrary(string pathToWrite, SQLiteSpectrumAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
         {
             //check if the output is valid, need to check the file name
             if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(pathToWrite))) {
@@ -151,10 +159,10 @@ namespace MSAna.Core
                     {
                         // Spectra for a whole batch are fetched in one call and queued as pairs,
                         // so memory stays bounded by the batch size.
-                        IDictionary<long, AnnotatedSpectrum> batchIDToSpectrumMap = libraryDataAccess.FetchSpectraByID(idSet);
+                        IDictionary<long, Spectrum> batchIDToSpectrumMap = libraryDataAccess.FetchSpectraByID(idSet);
                         foreach (KeyValuePair<long, long> batchPair in doubleMap)
                         {
-                            InputQueueLib.Add(new Tuple<AnnotatedSpectrum, AnnotatedSpectrum>(batchIDToSpectrumMap[batchPair.Key], batchIDToSpectrumMap[batchPair.Value]));
+                            InputQueueLib.Add(new Tuple<AnnotatedSpectrum, AnnotatedSpectrum>((AnnotatedSpectrum)batchIDToSpectrumMap[batchPair.Key], (AnnotatedSpectrum)batchIDToSpectrumMap[batchPair.Value]));
                         }
                         doubleMap = new Dictionary<long, long>(batchSize);
                         idSet = new HashSet<long>();

@@ -433,8 +433,8 @@ namespace MSAna.Core
         {
             int[] indices = new int[length];
 
-            indices[length - 2] = length - 1;
-            indices[length - 1] = length;
+            indices[length - 2] = length - 2;
+            indices[length - 1] = length - 1;
             indices[0] = 0;
 
             for (int i = 1; i < length - 2; i++)

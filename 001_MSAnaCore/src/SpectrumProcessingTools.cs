@@ -234,34 +234,30 @@ namespace MSAna.Core
                 {
                     foreach (var queryMZ in queries)
                     {
-                        // Only query peaks above the library peak are considered here; closer
-                        // peaks below it are never assigned in this loop.
-                        if (queryMZ > DBmz)
+                        // Query peaks within tolerance on either side are tried, nearest first.
+                        // A query peak goes to this library peak unless another library peak
+                        // claims it as its own nearest match.
+                        List<double> dbmz = MatchPeak(libraryMasses, queryMZ, tol);
+                        if (dbmz.Count < 1)
                         {
-                            // A query peak goes to this library peak unless another library peak
-                            // claims it as its own nearest match.
-                            List<double> dbmz = MatchPeak(libraryMasses, queryMZ, tol);
-                            if (dbmz.Count < 1)
-                            {
-                                peakassigned = true;
-                            }
-                            else if (dbmz.First() == DBmz)
-                            {
-                                peakassigned = true;
-                            }
-                            else if (MatchPeak(queryCopy, dbmz.First(), tol).First() != queryMZ)
-                            {
-                                peakassigned = true;
-                            }
+                            peakassigned = true;
+                        }
+                        else if (dbmz.First() == DBmz)
+                        {
+                            peakassigned = true;
+                        }
+                        else if (MatchPeak(queryCopy, dbmz.First(), tol).First() != queryMZ)
+                        {
+                            peakassigned = true;
+                        }
 
-                            if (peakassigned)
-                            {
-                                queryVector.Add(queryPeaks[ChemicalUtils.CalculateIndex(queryMZ)]);
-                                queryVectorMasses.Add(queryMZ);
-                                // Removed so a query peak is assigned to at most one library peak.
-                                queryCopy.Remove(queryMZ);
-                                break;
-                            }
+                        if (peakassigned)
+                        {
+                            queryVector.Add(queryPeaks[ChemicalUtils.CalculateIndex(queryMZ)]);
+                            queryVectorMasses.Add(queryMZ);
+                            // Removed so a query peak is assigned to at most one library peak.
+                            queryCopy.Remove(queryMZ);
+                            break;
                         }
                         if (peakassigned)
                         {

@@ -186,13 +186,16 @@ namespace MSAna.Core
 
         private void ProcessSpectrumPair()
         {
+            // Every pair task is waited for, so processTask.Wait covers all of them.
+            List<Task> pairTasks = new List<Task>();
             foreach (var pair in InputQueueLib.GetConsumingEnumerable())
             {
-                this.processTask = Task.Factory.StartNew(() =>
+                pairTasks.Add(Task.Factory.StartNew(() =>
                 {
                     ProcessSpectrumPair(pair.Item1, pair.Item2, performPeakShift);
-                }, taskTokenSource.Token);
+                }, taskTokenSource.Token));
             }
+            Task.WaitAll(pairTasks.ToArray());
         }
 
         /// <summary>

@@ -109,8 +109,8 @@ namespace MSAna.Core
                     {
                         if (line.StartsWith("Name:"))
                         {
-                            // A spectrum is indexed only when the next "Name:" line begins,
-                            // because only then is its line count known.
+                            // A spectrum is indexed when the next "Name:" line begins, because
+                            // only then is its line count known; the last one after the loop.
                             if (initialSpectrum)
                             {
                                 initialSpectrum = false;
@@ -150,6 +150,11 @@ namespace MSAna.Core
                         // so a block is everything up to the next "Name:" line.
                         blockLength = (short)(blockLength + 1);
                         lineNumber = lineNumber + 1;
+                    }
+
+                    if (!initialSpectrum)
+                    {
+                        insertValues.Add(AddSpectrumToIndex(fileID, blockOffset, blockLength, precursorMZ, precursorCharge, sequence));
                     }
                 }
             }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace MSAna.Core
 {
@@ -27,7 +28,7 @@ namespace MSAna.Core
         /// Number of BEGIN IONS blocks read per ParseSpectra call.
         /// </summary>
         private static readonly int BATCH_SIZE = 10000;
-        private readonly MSAna.Utils.ILogger log = Logger.GetLogger();
+        private readonly ILogger log = Logger.GetLogger();
 
         /// <summary>
         /// Throws FileLoadException wrapping the cause when the extension is not .MGF, the file is
@@ -63,14 +64,55 @@ namespace MSAna.Core
             return new List<SpectrumRecord>();
         }
 
-        public IDictionary<long, Spectrum> FetchSpectraByID(IEnumerable<long> IDs, CancellationToken token)
+        /// <summary>
+        /// Rereads the added files and keeps the spectra whose IDs, as StreamAllSpectra numbers
+        /// them, were requested.
+        /// </summary>
+        public IDictionary<long, Spectrum> FetchSpectraByID(IEnumerable<long> IDs)
         {
-            return new Dictionary<long, Spectrum>();
+            HashSet<long> requested = new HashSet<long>(IDs);
+            Dictionary<long, Spectrum> result = new Dictionary<long, Spectrum>();
+            using (var allSpectra = new BlockingCollection<Tuple<long, Spectrum>>(BATCH_SIZE))
+            {
+                Task reader = Task.Run(() =>
+                {
+                    try
+                    {
+                        StreamAllSpectra(allSpectra, CancellationToken.None);
+                    }
+                    finally
+                    {
+                        allSpectra.CompleteAdding();
+                    }
+                });
+                foreach (var entry in allSpectra.GetConsumingEnumerable())
+                {
+                    if (requested.Contains(entry.Item1))
+                    {
+                        result[entry.Item1] = entry.Item2;
+                    }
+                }
+                reader.Wait();
+            }
+            return result;
         }
 
-        public void StreamSpectraByID(IEnumerable<long> IDs, BlockingCollection<Tuple<long,Spectrum>> collector, CancellationToken token)
+        /// <summary>
+        /// Adds the requested spectra to the collector, then completes it.
+        /// </summary>
+        public void StreamSpectraByID(IEnumerable<long> IDs, BlockingCollection<Tuple<long,Spectrum>> collector)
         {
-            IDs.Any();
+            try
+            {
+                foreach (var entry in FetchSpectraByID(IDs))
+                {
+                    collector.Add(new Tuple<long, Spectrum>(entry.Key, entry.Value));
+                }
+            }
+            finally
+            {
+                collector.CompleteAdding();
+            }
         }
 
         /// <summary>

@@ -18,6 +18,10 @@ namespace MSAna.Core
         public HashSet<string> Proteins { get; set; }
         public Boolean Decoy { get; set; }
         public Boolean Synthetic { get; set; }
+        /// <summary>
+        /// Peak index to its annotation; null until the spectrum is annotated.
+        /// </summary>
+        public Dictionary<int, PeakAnnotation> Annotations { get; set; }
 
         public AnnotatedSpectrum() : base()
         {

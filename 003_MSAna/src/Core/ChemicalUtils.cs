@@ -187,57 +187,6 @@ namespace MSAna.Core
         }
 
         #endregion Ion Methods
-
-        /// <summary>
-        /// Expands option strings into ion kinds. "all ions" adds every enum member, the group
-        /// names add fixed sets, and any other string must match a member name exactly, case
-        /// included, or it is skipped. Duplicates are kept.
-        /// </summary>
-        public static System.Collections.Generic.List<Ion> GetIonsFromList(
-            System.Collections.Generic.IEnumerable<string> ionstrings, MStype fragmentation)
-        {
-            var result = new System.Collections.Generic.List<Ion>(ionstrings.Count());
-            foreach (var ionstring in ionstrings)
-            {
-                if (string.Equals(ionstring, "all ions"))
-                {
-                    foreach (Ion anno in Enum.GetValues(typeof(Ion)))
-                    {
-                        result.Add(anno);
-                    }
-                }
-                else if (string.Equals(ionstring, "standard ions"))
-                {
-                    switch (fragmentation)
-                    {
-                        case MStype.HCD:
-                            result.Add(Ion.y);
-                            result.Add(Ion.b);
-                            result.Add(Ion.internal_b);
-                            result.Add(Ion.internal_a);
-                            break;
-
-                        case MStype.CID:
-                            result.Add(Ion.y);
-                            break;
-                    }
-                }
-                else if (string.Equals(ionstring, "internal fragments"))
-                {
-                    result.Add(Ion.internal_b);
-                    result.Add(Ion.internal_a);
-                }
-                else
-                {
-                    if (Enum.TryParse<Ion>(ionstring, false, out Ion tmp))
-                    {
-                        result.Add(tmp);
-                    }
-                }
-            }
-
-            return result;
-        }
     }
 
     /// <summary>

@@ -67,6 +67,18 @@ namespace MSAna.Core
             Array.Copy(currentSpectrum.View, this.View,BINCOUNT);
         }
 
+        /// <summary>
+        /// Rebuilds Masses from the indices in Peaks, so that the two agree.
+        /// </summary>
+        public void UpdateMasses()
+        {
+            Masses = new SortedSet<double>();
+            foreach (var index in Peaks.Keys)
+            {
+                Masses.Add(ChemicalUtils.CalculateMass(index));
+            }
+        }
+
         public static double BINWIDTH = 1d;
         public static double MINMZ = 200;
         public static double MAXMZ = 2000;

@@ -55,7 +55,7 @@ namespace MSAna.Utils
         /// For ppm, divides by (1 + ppm/1e6), so 1000 with 10 ppm gives about 999.990. An unknown
         /// unit returns 0.
         /// </summary>
-        public static double CalculateLowerBound(double mass, Tolerance tol)
+        public static double CalculateLowerBound(this double mass, Tolerance tol)
         {
             double boundary = 0;
             switch (tol.Unit.ToUpper())
@@ -74,7 +74,7 @@ namespace MSAna.Utils
         /// Divides by (1 - ppm/1e6), so 1000 with 10 ppm gives about 1000.010. An unknown unit
         /// returns 0.
         /// </summary>
-        public static double CalculateUpperBound(double mass, Tolerance tol)
+        public static double CalculateUpperBound(this double mass, Tolerance tol)
         {
             double boundary = 0;
             switch (tol.Unit.ToUpper())

@@ -15,12 +15,22 @@ namespace MSAna.Utils
         [JsonConverter(typeof(StringEnumConverter))]
         public enum ModSite : byte { A, R, N, D, C, E, Q, G, H, K, M, F, P, S, T, W, Y, V, I, L, Any}
         [JsonConverter(typeof(StringEnumConverter))]
-        public enum ModPosition : byte { Nterm, CTerm, Anywhere}
+        public enum ModPosition : byte { NTerm, CTerm, Anywhere}
         public readonly int Unimod;
         public readonly string Name;
         public readonly double DeltaMonoMass;
         public readonly ModPosition Position;
         public readonly HashSet<ModSite> Sites;
+
+        /// <summary>
+        /// Unimod accessions of the modifications that the annotation rules ask for.
+        /// </summary>
+        public static class PSI_MOD
+        {
+            public const int C3H5NS = 4;
+            public const int Phospho = 21;
+            public const int Oxidation = 35;
+        }
 
         public static readonly Dictionary<string, Modification> ModTable = new Dictionary<string, Modification>(){
             {"Carbamidomethyl", new Modification(4,"Carbamidomethyl",57.021464,Modification.ModPosition.Anywhere,new HashSet<ModSite>(){ ModSite.C})},
@@ -30,7 +40,7 @@ namespace MSAna.Utils
             {"Carbamyl", new Modification(5,"Carbamyl",43.005814,Modification.ModPosition.Anywhere,
                 new HashSet<ModSite>(){ ModSite.A, ModSite.R, ModSite.N, ModSite.D, ModSite.C, ModSite.E, ModSite.Q, ModSite.G, ModSite.H, ModSite.K, ModSite.M, ModSite.F, ModSite.P, ModSite.S, ModSite.T, ModSite.W, ModSite.Y, ModSite.V, ModSite.I, ModSite.L})},
             {"Oxidation", new Modification(35,"Oxidation",15.994915,Modification.ModPosition.Anywhere, new HashSet<ModSite>(){ModSite.H, ModSite.M, ModSite.P, ModSite.W, ModSite.R, ModSite.Y, ModSite.K, ModSite.C})},
-            {"Acetyl", new Modification(1,"Acetyl",42.010565,Modification.ModPosition.Nterm, new HashSet<ModSite>(){ModSite.Any})},
+            {"Acetyl", new Modification(1,"Acetyl",42.010565,Modification.ModPosition.NTerm, new HashSet<ModSite>(){ModSite.Any})},
             {"Amidated", new Modification(30,"Amidated",0.984016,Modification.ModPosition.CTerm, new HashSet<ModSite>(){ModSite.Any})}
         };
             

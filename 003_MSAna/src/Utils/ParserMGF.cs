@@ -70,7 +70,7 @@ namespace MSAna.Utils
             var builder = new StringBuilder();
             for (int i = 0; i < sequence.Length; i++)
             {
-                var c = sequence[i].AminoCode;
+                var c = sequence[i].AminoAcid.Code;
                 switch (c)
                 {
                     case '<':

@@ -1,0 +1,249 @@
+using MSAna.Core;
+using MSAna.Utils;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace MSAna.Tests
+{
+    public class EngineTests
+    {
+        static readonly Tolerance Ppm10 = new Tolerance(10, "PPM");
+        static readonly Tolerance Ppm20 = new Tolerance(20, "PPM");
+
+        public EngineTests() { TestData.Init(); }
+
+        static SQLiteSpectrumAccessor LibraryDatabase(string msp, out TextBasedLibSpecAccessor lib, string dbFile = "")
+        {
+            lib = new TextBasedLibSpecAccessor(null);
+            var db = new SQLiteSpectrumAccessor(lib, dbFile);
+            db.WriteSpectrumRecords(lib.AddSpectrumLibraryFile(msp), false, false);
+            db.CreateIndex();
+            return db;
+        }
+
+        static List<Tuple<long, Spectrum>> StreamAll(TextSpectrumContainer container)
+        {
+            var collector = new BlockingCollection<Tuple<long, Spectrum>>();
+            container.StreamAllSpectra(collector, CancellationToken.None);
+            collector.CompleteAdding();
+            return collector.ToList();
+        }
+
+        static SQLiteSpectrumAccessor QueryDatabase(string mgf)
+        {
+            var queries = new TextSpectrumContainer();
+            queries.AddSpectrumFile(0, mgf);
+            var db = new SQLiteSpectrumAccessor(queries, "");
+            db.WriteSpectrumRecords(StreamAll(queries).Select(t => new SpectrumRecord { Id = t.Item1, Mass = t.Item2.PrecursorMZ, Charge = t.Item2.Charge, Sequence = "" }), false, false);
+            return db;
+        }
+
+        static List<Result> Search(SQLiteSpectrumAccessor queries, SQLiteSpectrumAccessor library)
+        {
+            return new global::MSAna.Core.MSAna(queries, library, Ppm10, Ppm20, 1, false, new Tolerance(100, "DA"),
+                false, true, 0.5, 15, 15, true, 1.0, false).Search();
+        }
+
+        static string BestSequence(Result r)
+        {
+            return ChemicalUtils.FormatPeptideSequence(r.Peptides[r.Scores[r.Scores.Keys.Max()][0]]);
+        }
+
+        // Job 6
+        [Fact]
+        public void MspRoundTripKeepsModificationsAndPeaks()
+        {
+            string dir = TestData.TempDir();
+            var lines = File.ReadAllLines(TestData.WriteMsp(dir)).SkipWhile(l => !l.StartsWith("Name: FGMTDVSK")).TakeWhile(l => l.Length > 0);
+            AnnotatedSpectrum spectrum = ParserMSP.parseLibrarySpectrum(lines, 7, 1);
+            Assert.True(spectrum.Peptide[3].HasModification(Modification.PSI_MOD.Oxidation));
+            Assert.Equal("1/2,M,Oxidation", ParserMSP.EncodeModifications(spectrum.Peptide));
+
+            string copy = Path.Combine(dir, "copy.msp");
+            ParserMSP.writeLibrarySpectrum(spectrum, copy);
+            AnnotatedSpectrum back = ParserMSP.parseLibrarySpectrum(File.ReadAllLines(copy).TakeWhile(l => l.Length > 0));
+            Assert.Equal(spectrum.Peptide, back.Peptide);
+            Assert.Equal(spectrum.PrecursorMZ, back.PrecursorMZ, 4);
+            Assert.Equal(spectrum.Masses.Count, back.Masses.Count);
+            Assert.Contains("sp|PROT6|TEST", back.Proteins);
+        }
+
+        [Fact]
+        public void MspParserRejectsBadEntriesAndFlagsDecoys()
+        {
+            Assert.Throws<Exception>(() => ParserMSP.parseLibrarySpectrum(new[] { "Name: PEPXIDE/2" }));
+            Assert.Throws<Exception>(() => ParserMSP.parseLibrarySpectrum(new[] { "Name: PEPTIDE/2", "Num peaks: 2", "300.1\t10" }));
+            Assert.Throws<Exception>(() => ParserMSP.DecodeModifications("1/2,M,Unknownium", 10));
+            var decoy = ParserMSP.parseLibrarySpectrum(new[] { "Name: PEPTIDE/2", "Comment: Parent=400.2 Protein=SHIFT_P1", "Num peaks: 1", "300.1\t10" });
+            Assert.True(decoy.Decoy);
+        }
+
+        // Job 7
+        [Fact]
+        public void MgfReadInFullAndByIdAndWrittenBack()
+        {
+            string dir = TestData.TempDir();
+            var container = new TextSpectrumContainer();
+            container.AddSpectrumFile(0, TestData.WriteMgf(dir));
+            var all = StreamAll(container);
+            Assert.Equal(8, all.Count);
+            Assert.Equal("query SESVVYADIK scan=1", all.First(t => t.Item1 == 0).Item2.Title);
+            Assert.All(all, t => Assert.Equal(t.Item2.Peaks.Count, t.Item2.Masses.Count));
+
+            var byId = container.FetchSpectraByID(new long[] { 3, 6 });
+            Assert.Equal(new long[] { 3, 6 }, byId.Keys.OrderBy(k => k));
+            Assert.Equal(TestData.PrecursorMZ("YLYEIAR", false), byId[3].PrecursorMZ, 4);
+
+            var collector = new BlockingCollection<Tuple<long, Spectrum>>();
+            container.StreamSpectraByID(new long[] { 1, 2 }, collector);
+            Assert.True(collector.IsAddingCompleted);
+            Assert.Equal(new long[] { 1, 2 }, collector.Select(t => t.Item1).OrderBy(k => k));
+
+            var spectrum = (AnnotatedSpectrum)byId[6];
+            spectrum.SetSequence("FGMTDVSK");
+            spectrum.Peptide[3].Modifications.Add(Modification.ModTable["Oxidation"]);
+            if (!DebugWriter.IsInitialized()) DebugWriter.InitializeDebugWriter(dir); else DebugWriter.SetDirectory(dir);
+            DebugWriter.Get().WriteMGFSpectra(new Spectrum[] { spectrum }, "dump");
+            var reread = new TextSpectrumContainer();
+            reread.AddSpectrumFile(1, Path.Combine(dir, "dump.mgf"));
+            var back = (AnnotatedSpectrum)StreamAll(reread).Single().Item2;
+            Assert.Equal("FGMTDVSK", back.GetSequence());
+            Assert.True(back.Peptide[3].HasModification(Modification.PSI_MOD.Oxidation));
+            Assert.Equal(spectrum.Masses.Count, back.Masses.Count);
+        }
+
+        [Fact]
+        public void MgfReaderSkipsIncompleteBlocksAndRejectsOtherFormats()
+        {
+            string dir = TestData.TempDir();
+            string path = Path.Combine(dir, "bad.mgf");
+            File.WriteAllText(path, "BEGIN IONS\nPEPMASS=500.1\nCHARGE=2+\n300.1 10\n400.1 20\nEND IONS\n" +
+                "BEGIN IONS\nCHARGE=2+\n300.1 10\n400.1 20\n500.2 5\nEND IONS\n" +
+                "BEGIN IONS\nPEPMASS=600.3 1200\nCHARGE=3+\nSCANS=MSMS:77\n300.1 10\n400.1 20\n500.2 5\nEND IONS\n");
+            var container = new TextSpectrumContainer();
+            container.AddSpectrumFile(0, path);
+            var kept = StreamAll(container).Single().Item2;
+            Assert.Equal(2, kept.spectrumID);
+            Assert.Equal(77, kept.Scan);
+            Assert.Equal(600.3, kept.PrecursorMZ, 6);
+            Assert.Equal((short)3, kept.Charge);
+
+            string other = Path.Combine(dir, "peaks.txt");
+            File.WriteAllText(other, "x");
+            Assert.Throws<FileLoadException>(() => container.AddSpectrumFile(1, other));
+        }
+
+        // Job 8
+        [Fact]
+        public void SpectrumDatabaseIndexesLibraryAndCachesProcessedSpectra()
+        {
+            string dir = TestData.TempDir();
+            string msp = TestData.WriteMsp(dir);
+            foreach (string dbFile in new[] { "", Path.Combine(dir, "lib") })
+            {
+                var db = LibraryDatabase(msp, out var lib, dbFile);
+                Assert.Equal(8, db.GetSpectraIDs().Count);
+                Assert.Equal(lib.GetSpectraIDs(), db.GetSpectraIDs());
+
+                double mz = TestData.PrecursorMZ("AEFVEVTK", false);
+                var space = db.GetSearchSpace(new Dictionary<long, Tuple<double, short>> { { 100, Tuple.Create(mz + 0.001, (short)2) }, { 101, Tuple.Create(mz, (short)3) } }, Ppm10);
+                Assert.Equal(3, space[100].Single().Item1);
+                Assert.Empty(space[101]);
+
+                var first = db.FetchProcessedSpectraByID(new long[] { 3, 7 }, Ppm20, 15, 5, 100, true);
+                Assert.Equal(2, db.CheckCachedSpectra(new long[] { 3, 7, 8 }).Item1.Count);
+                var again = db.FetchProcessedSpectraByID(new long[] { 3, 7 }, Ppm20, 15, 5, 100, true);
+                Assert.Equal(first[7].Masses, again[7].Masses);
+                Assert.Equal("FGMTDVSK", ((AnnotatedSpectrum)again[7]).GetSequence());
+                db.CloseConnection();
+                Assert.Empty(Directory.GetFiles(dir, "lib_*"));
+            }
+        }
+
+        [Fact]
+        public void SpectrumDatabaseAddsModificationShiftsForOpenSearch()
+        {
+            string dir = TestData.TempDir();
+            var lib = new TextBasedLibSpecAccessor(null);
+            var db = new SQLiteSpectrumAccessor(lib, "");
+            db.WriteSpectrumRecords(lib.AddSpectrumLibraryFile(TestData.WriteMsp(dir)), true, true);
+            double shifted = TestData.PrecursorMZ("VNDMLGAK", true);
+            var space = db.GetSearchSpace(new Dictionary<long, Tuple<double, short>> { { 1, Tuple.Create(shifted, (short)2) } }, Ppm10);
+            Assert.Contains(space[1], c => c.Item1 == 8 && c.Item2 == Modification.PSI_MOD.Oxidation);
+            Assert.Throws<IOException>(() => new SQLiteSpectrumAccessor(lib, Path.Combine(dir, "missing", "db")));
+        }
+
+        // Job 9
+        [Fact]
+        public void SearchRanksEachQueryOwnPeptideFirst()
+        {
+            string dir = TestData.TempDir();
+            var library = LibraryDatabase(TestData.WriteMsp(dir), out _);
+            var results = Search(QueryDatabase(TestData.WriteMgf(dir)), library);
+            Assert.Equal(8, results.Count);
+            foreach (var r in results)
+            {
+                int query = int.Parse(r.QuerySpectrumID);
+                Assert.Equal(TestData.Library[query][0], BestSequence(r));
+                Assert.StartsWith("query " + TestData.Library[query][0], r.Title);
+                int best = r.Scores[r.Scores.Keys.Max()][0];
+                Assert.True(r.AddScores[best][2] > 0.95, "dot product " + r.AddScores[best][2]);
+                Assert.Equal(r.MatchedIons[best].Item2, r.MatchedIons[best].Item1);
+            }
+        }
+
+        // Job 10
+        [Fact]
+        public void DecoyGeneratorsWriteOneDecoyPerTarget()
+        {
+            string dir = TestData.TempDir();
+            var library = LibraryDatabase(TestData.WriteMsp(dir), out _);
+            var ids = library.GetSpectraIDs();
+            var generators = new IDecoyLibraryGenerator[]
+            {
+                new SequenceDecoyGenerator(DecoyType.Shift, Ppm20, 1, true, new Tolerance(100, "DA")),
+                new SequenceDecoyGenerator(DecoyType.Shuffle, Ppm20, 1, false, null),
+                new SequenceDecoyGenerator(DecoyType.Reverse, Ppm20, 1, false, null),
+                new SwapDecoyGenerator(false),
+                new PrecursorSwapDecoyGenerator(true),
+                new IonShiftDecoyGenerator(Ppm20),
+            };
+            Assert.Equal(generators.Length, generators.Select(g => g.GetDecoyFileIdentifier()).Distinct().Count());
+            foreach (var generator in generators)
+            {
+                string path = Path.Combine(dir, "decoy" + generator.GetDecoyFileIdentifier() + ".msp");
+                generator.CreateDecoyLibrary(path, library, ids);
+                var decoys = new TextBasedLibSpecAccessor(null);
+                var records = decoys.AddSpectrumLibraryFile(path);
+                Assert.Equal(8, records.Count);
+                var spectra = decoys.FetchSpectraByID(decoys.GetSpectraIDs()).Values.Cast<AnnotatedSpectrum>().ToList();
+                Assert.All(spectra, s => Assert.True(s.Decoy));
+                if (generator is SequenceDecoyGenerator || generator is IonShiftDecoyGenerator)
+                {
+                    Assert.Equal(9, File.ReadAllLines(path.Replace(".msp", ".csv")).Length);
+                    foreach (var s in spectra)
+                    {
+                        Assert.DoesNotContain(s.GetSequence(), TestData.Library.Select(l => l[0]));
+                        Assert.Equal(s.UnchargedPrecursor, TestData.PrecursorMZ(s.GetSequence(), s.Peptide.Any(p => p.HasModification())) * 2 - 2 * 1.007276, 2);
+                    }
+                }
+            }
+        }
+
+        [Fact]
+        public void ReverseDecoyKeepsTerminalResidues()
+        {
+            var target = new AnnotatedSpectrum();
+            target.SetSequence("SESVVYADIK");
+            Assert.Equal("SEAYVVSDIK", ChemicalUtils.FormatPeptideSequence(SequenceDecoyGenerator.CreateShiftedSequence(target.Peptide, DecoyType.Reverse, 1)));
+            Assert.Equal("SESVVYADIK".Length, ChemicalUtils.FormatPeptideSequence(SequenceDecoyGenerator.CreateShiftedSequence(target.Peptide, DecoyType.Shuffle, 1)).Length);
+            target.SetSequence("AAAAAAK");
+            Assert.Empty(SequenceDecoyGenerator.CreateShiftedSequence(target.Peptide, DecoyType.Shift, 1));
+        }
+    }
+}
