@@ -916,6 +916,12 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
 
             LibsAreLoaded = false;
             debugMode = false;
+
+            // The engine's messages go to this node; a later node takes them over.
+            if (!Logger.IsInitialized())
+                Logger.InitializeLogger(new PDLogger(this));
+            else
+                Logger.RefreshLogger(new PDLogger(this));
         }
 
         /// <summary>
@@ -1003,7 +1009,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
             switch (pdmod.PositionType)
             {
                 case AminoAcidModificationPositionType.NterminalPeptide:
-                    pos = Modification.ModPosition.PREPEPTIDE;
+                    pos = Modification.ModPosition.NTerm;
                     // The first mapping wins. Later modifications with the same unimod accession
                     // keep the Discoverer ID that was stored first, so the order of the
                     // AddModification calls decides which ID gets reported.
@@ -1011,12 +1017,12 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                         uniModNterm.Add(unimod, pdmod.ID);
                     break;
                 case AminoAcidModificationPositionType.CterminalPeptide:
-                    pos = Modification.ModPosition.SUFFIX;
+                    pos = Modification.ModPosition.CTerm;
                     if (!uniModCterm.TryGetValue(unimod, out i)) // do not update with the same unimod accession
                         uniModCterm.Add(unimod, pdmod.ID);
                     break;
                 case AminoAcidModificationPositionType.Anyplace:
-                    pos = Modification.ModPosition.INTERNAL;
+                    pos = Modification.ModPosition.Anywhere;
                     if (!uniModPep.TryGetValue(unimod, out i)) // do not update with the same unimod accession
                         uniModPep.Add(unimod, pdmod.ID);
                     break;
@@ -1042,7 +1048,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
             // than an empty set.
             if (pdmod.ModificationTargets.Count() < 1)
             {
-                targets.Add(Modification.ModSite.unknown);
+                targets.Add(Modification.ModSite.Any);
             }
             else
             {

@@ -86,7 +86,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                 // each time; pass a materialised collection.
                 if(IDs.Contains(id))
                 {
-                    fecthed.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum));
+                    fecthed.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum.ReferenceSpectrumId, spectrum));
                     // Stops reading once every requested ID is found; duplicate IDs in the input
                     // keep the counts unequal, so the whole range is then scanned.
                     if (fecthed.Keys.Count().Equals(IDs.Count()))
@@ -103,7 +103,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
             foreach (ReferenceMassSpectrum spectrum in dataAccess.GetFirstNReferenceSpectra(library, spectraNumber))
             {
                 long id = spectrum.ReferenceSpectrumId;
-                fecthed.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum));
+                fecthed.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum.ReferenceSpectrumId, spectrum));
             }
             return fecthed;
 
