@@ -105,7 +105,7 @@ namespace MSAna.Tests
         }
 
         /// <summary>One query per library peptide, or the given sequences, peaks jittered by ±0.002.</summary>
-        public static string WriteMgf(string dir, IEnumerable<Tuple<string, bool>> queries = null)
+        public static string WriteMgf(string dir, IEnumerable<Tuple<string, bool>> queries = null, double precursorOffset = 0)
         {
             queries = queries ?? Library.Select(l => Tuple.Create(l[0], l[1] != "0"));
             var sb = new StringBuilder();
@@ -115,7 +115,7 @@ namespace MSAna.Tests
                 n++;
                 sb.AppendLine("BEGIN IONS");
                 sb.AppendLine("TITLE=query " + q.Item1 + " scan=" + n);
-                sb.AppendLine("PEPMASS=" + PrecursorMZ(q.Item1, q.Item2).ToString("F5", CultureInfo.InvariantCulture));
+                sb.AppendLine("PEPMASS=" + (PrecursorMZ(q.Item1, q.Item2) + precursorOffset).ToString("F5", CultureInfo.InvariantCulture));
                 sb.AppendLine("CHARGE=2+");
                 int k = 0;
                 foreach (var p in Fragments(q.Item1, q.Item2))
