@@ -5,6 +5,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Runtime.Loader;
 using System.Threading;
 using Xunit;
 
@@ -197,6 +199,27 @@ namespace MSAna.Tests
             }
         }
 
+        [Fact]
+        public void SearchTablesAreBuiltWithoutConsoleOutput()
+        {
+            // A fresh copy of the engine, so its statistics tables are built here.
+            var context = new AssemblyLoadContext("fresh", true);
+            var engine = context.LoadFromAssemblyPath(typeof(global::MSAna.Core.MSAna).Assembly.Location);
+            var output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                RuntimeHelpers.RunClassConstructor(engine.GetType("MSAna.Core.MSAna").TypeHandle);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                context.Unload();
+            }
+            Assert.Equal("", output.ToString());
+        }
+
         // Job 10
         [Fact]
         public void DecoyGeneratorsWriteOneDecoyPerTarget()
@@ -232,6 +255,13 @@ namespace MSAna.Tests
                         Assert.Equal(s.UnchargedPrecursor, TestData.PrecursorMZ(s.GetSequence(), s.Peptide.Any(p => p.HasModification())) * 2 - 2 * 1.007276, 2);
                     }
                 }
+            }
+            // Swap pairs are written by parallel tasks; every run must write all of them.
+            for (int run = 0; run < 5; run++)
+            {
+                string path = Path.Combine(dir, "swap" + run + ".msp");
+                new SwapDecoyGenerator(false).CreateDecoyLibrary(path, library, ids);
+                Assert.Equal(8, File.ReadLines(path).Count(l => l.StartsWith("Name:")));
             }
         }
 
