@@ -438,8 +438,8 @@ namespace MSAna.Core
                             {
                                 foreach (var mod in modDictionary[dm])
                                 {
-                                    // C-terminal-any modifications are never chosen here.
-                                    // Any-N-terminus ones are chosen only on the first token,
+                                    // C-terminal modifications are never chosen here.
+                                    // N-terminal ones are chosen only on the first token,
                                     // which is always '<'.
                                     if (mod.CheckSite(AminoAcid.GetAA(acid)) && mod.Position != Modification.ModPosition.CTerm)
                                     {
