@@ -259,10 +259,6 @@ namespace MSAna.Core
                             queryCopy.Remove(queryMZ);
                             break;
                         }
-                        if (peakassigned)
-                        {
-                            break;
-                        }
                     }
                 }
                 if (!peakassigned)

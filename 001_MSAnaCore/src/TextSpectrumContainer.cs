@@ -19,7 +19,7 @@ namespace MSAna.Core
     public class TextSpectrumContainer : ISpectrumContainer
     {
         /// <summary>
-        /// Maps file index to path. The index becomes the fileID of every spectrum read from that
+        /// Maps file index to path. The index becomes the libraryID of every spectrum read from that
         /// file.
         /// </summary>
         private readonly Dictionary<int, string> fileDict = new Dictionary<int, string>();
