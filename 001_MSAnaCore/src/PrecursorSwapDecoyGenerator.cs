@@ -255,9 +255,7 @@ namespace MSAna.Core
 
             if (shiftPeaks)
             {
-                // precursorChange is always zero here, because swap.PrecursorMZ was just set to
-                // partnerSpec.PrecursorMZ.
-                double precursorChange = swap.PrecursorMZ - partnerSpec.PrecursorMZ;
+                double precursorChange = targetSpec.PrecursorMZ - partnerSpec.PrecursorMZ;
                 swap.Peaks = new Dictionary<int, double>();
                 swap.Masses = new SortedSet<double>();
                 foreach (double mass in partnerSpec.Masses)

@@ -136,9 +136,10 @@ namespace MSAna.Core
         public string StringCombine()
         {
             var sb = new StringBuilder();
-            // Only the tolerance Value enters the text, not its unit.
             sb.Append(PrecursorMassTolerance.Value);
+            sb.Append(PrecursorMassTolerance.Unit);
             sb.Append(FragmentMassTolerance.Value);
+            sb.Append(FragmentMassTolerance.Unit);
             foreach (var ion in ScoringIons)
             {
                 sb.Append(ion);
@@ -150,6 +151,7 @@ namespace MSAna.Core
             sb.Append(CorrelationThreshold);
             sb.Append(PeakShadowing);
             sb.Append(ShadowWindow.Value);
+            sb.Append(ShadowWindow.Unit);
             sb.Append(PerformOpenSearch);
             sb.Append(LimitOpenSearch);
             sb.Append(OpenSimilarityTolerance);

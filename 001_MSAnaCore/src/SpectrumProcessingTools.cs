@@ -34,7 +34,7 @@ namespace MSAna.Core
 
             double currentMinimalMZ = masses.Min - .0001;
 
-            int reachableDepth = PickingDepthMax - PickingDepthMin + 1;
+            int reachableDepth = PickingDepthMax;
 
             // The start is nudged just below the lowest mass so the first window includes it; one
             // extra pass (i equals iterations) covers the top edge.
@@ -166,20 +166,22 @@ namespace MSAna.Core
             }
 
             // Covers the monoisotopic precursor and three isotope peaks spaced C13 / charge apart;
-            // at charge 2 the spacing is half the C13 mass.
+            // at charge 2 the spacing is half the C13 mass. The neutral losses scale the same way.
+            double h2o = H2O / precursorCharge;
+            double nh3 = NH3 / precursorCharge;
             for (int i = 0; i < reach + 1; i++)
             {
                 double targ = monoisotopicPrecursorMZ + i * C13 / precursorCharge;
                 remove.UnionWith(MatchPeak(masses, targ, tol));
                 // Each isotope is also checked for losses of up to two water and two ammonia.
-                remove.UnionWith(MatchPeak(masses, targ - H2O, tol));
-                remove.UnionWith(MatchPeak(masses, targ - H2O * 2, tol));
-                remove.UnionWith(MatchPeak(masses, targ - NH3, tol));
-                remove.UnionWith(MatchPeak(masses, targ - NH3 * 2, tol));
-                remove.UnionWith(MatchPeak(masses, targ - H2O - NH3, tol));
-                remove.UnionWith(MatchPeak(masses, targ - H2O * 2 - NH3, tol));
-                remove.UnionWith(MatchPeak(masses, targ - H2O - NH3 * 2, tol));
-                remove.UnionWith(MatchPeak(masses, targ - H2O * 2 - NH3 * 2, tol));
+                remove.UnionWith(MatchPeak(masses, targ - h2o, tol));
+                remove.UnionWith(MatchPeak(masses, targ - h2o * 2, tol));
+                remove.UnionWith(MatchPeak(masses, targ - nh3, tol));
+                remove.UnionWith(MatchPeak(masses, targ - nh3 * 2, tol));
+                remove.UnionWith(MatchPeak(masses, targ - h2o - nh3, tol));
+                remove.UnionWith(MatchPeak(masses, targ - h2o * 2 - nh3, tol));
+                remove.UnionWith(MatchPeak(masses, targ - h2o - nh3 * 2, tol));
+                remove.UnionWith(MatchPeak(masses, targ - h2o * 2 - nh3 * 2, tol));
                 // Low mass ions do not depend on the isotope, so the same set is matched on every
                 // pass and the hash set drops repeats.
                 foreach (var item in lowmassions)

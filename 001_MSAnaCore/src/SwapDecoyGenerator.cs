@@ -242,7 +242,7 @@ namespace MSAna.Core
             }
             if (shiftPeaks)
             {
-                double deltaPrec = (decoySpectrum.PrecursorMZ - partnerSpec.PrecursorMZ);
+                double deltaPrec = (targetSpec.PrecursorMZ - partnerSpec.PrecursorMZ);
                 decoySpectrum.Peaks = new Dictionary<int, double>();
                 decoySpectrum.Masses = new SortedSet<double>();
                 foreach (double mass in partnerSpec.Masses)

@@ -227,12 +227,13 @@ namespace MSAna.Tests
             string dir = TestData.TempDir();
             var library = LibraryDatabase(TestData.WriteMsp(dir), out _);
             var ids = library.GetSpectraIDs();
+            var targets = library.FetchSpectraByID(ids).Values.Cast<AnnotatedSpectrum>().ToList();
             var generators = new IDecoyLibraryGenerator[]
             {
                 new SequenceDecoyGenerator(DecoyType.Shift, Ppm20, 1, true, new Tolerance(100, "DA")),
                 new SequenceDecoyGenerator(DecoyType.Shuffle, Ppm20, 1, false, null),
                 new SequenceDecoyGenerator(DecoyType.Reverse, Ppm20, 1, false, null),
-                new SwapDecoyGenerator(false),
+                new SwapDecoyGenerator(true),
                 new PrecursorSwapDecoyGenerator(true),
                 new IonShiftDecoyGenerator(Ppm20),
             };
@@ -254,6 +255,11 @@ namespace MSAna.Tests
                         Assert.DoesNotContain(s.GetSequence(), TestData.Library.Select(l => l[0]));
                         Assert.Equal(s.UnchargedPrecursor, TestData.PrecursorMZ(s.GetSequence(), s.Peptide.Any(p => p.HasModification())) * 2 - 2 * 1.007276, 2);
                     }
+                }
+                else
+                {
+                    // Swap partners lie more than 8 m/z apart, and the partner's peaks move by that much.
+                    Assert.All(spectra, s => Assert.True(Math.Abs(s.Masses.Min - targets.Single(t => t.GetSequence() == s.GetSequence()).Masses.Min) > 8));
                 }
             }
             // Swap pairs are written by parallel tasks; every run must write all of them.

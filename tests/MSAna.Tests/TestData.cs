@@ -14,7 +14,7 @@ namespace MSAna.Tests
 {
     /// <summary>
     /// Makes the small inputs the tests run on: an MSP library of eight peptides with b/y fragment
-    /// peaks, and MGF queries made from the same peaks with ±0.002 m/z jitter.
+    /// peaks, and MGF queries made from the same peaks with ±0.002 m/z jitter, at five decimals.
     /// </summary>
     public static class TestData
     {
@@ -121,7 +121,7 @@ namespace MSAna.Tests
                 foreach (var p in Fragments(q.Item1, q.Item2))
                 {
                     double jitter = (k++ % 2 == 0) ? 0.002 : -0.002;
-                    sb.AppendLine((p.Key + jitter).ToString("F4", CultureInfo.InvariantCulture) + " " + (p.Value * 0.9).ToString("F1", CultureInfo.InvariantCulture));
+                    sb.AppendLine((p.Key + jitter).ToString("F5", CultureInfo.InvariantCulture) + " " + (p.Value * 0.9).ToString("F1", CultureInfo.InvariantCulture));
                 }
                 sb.AppendLine("END IONS");
                 sb.AppendLine();

@@ -62,9 +62,11 @@ namespace MSAna.Tests
             Assert.Equal(2, picked.Count);
             Assert.True(picked[0].Count < picked[1].Count && picked[1].Count <= before);
             Assert.True(reachable[0] < reachable[1]);
+            Assert.Equal(picked[1], SpectrumProcessingTools.GetPickedMasses(spectrum.Masses, spectrum.Peaks, out _, 2, 2, 100).Single());
 
             double precursor = spectrum.PrecursorMZ;
-            var withPrecursor = new SortedSet<double>(spectrum.Masses) { precursor, precursor - 18.010565 };
+            // At charge 2 a water loss lies 18.010565 / 2 below the precursor.
+            var withPrecursor = new SortedSet<double>(spectrum.Masses) { precursor, precursor - 18.010565 / 2 };
             // The low-mass ions go too: b1 of S lies on the marker ion of D at 88.04.
             Assert.Equal(spectrum.Masses.Where(m => m > 100), SpectrumProcessingTools.GetCulledMasses(withPrecursor, precursor, 2, Ppm20));
 
@@ -115,7 +117,7 @@ namespace MSAna.Tests
             var b = new SearchParameters();
             Assert.Equal(32, a.GetCryptoHash().Length);
             Assert.Equal(a.GetCryptoHash(), b.GetCryptoHash());
-            b.ShiftNumber = 2;
+            b.PrecursorMassTolerance = new Tolerance(10, "Da");
             Assert.NotEqual(a.GetCryptoHash(), b.GetCryptoHash());
             Assert.Equal(new[] { Ion.y, Ion.b, Ion.intern }, a.ScoringIons);
             Assert.Equal(Enum.GetValues(typeof(Ion)).Length, a.AnnotationIons.Length);
@@ -140,6 +142,7 @@ namespace MSAna.Tests
             Assert.Equal(998.985, ChemicalUtils.CalculateUnchargedMass(500.5, 2, true), 3);
             Assert.Equal(5001234, ChemicalUtils.CalculateIndex(500.12349));
             Assert.Equal("P12345", ChemicalUtils.ExtractAccession("sp|P12345|NAME_HUMAN"));
+            Assert.Equal("DECOY_LIBP1", ChemicalUtils.ExtractAccession("DECOY_LIBP1"));
 
             var list = new SortedList<double, int> { { 1.0, 0 }, { 2.0, 0 }, { 4.0, 0 } };
             Assert.Equal(1, list.BinarySearch(2.0));

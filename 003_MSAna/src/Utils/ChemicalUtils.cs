@@ -35,12 +35,13 @@ namespace MSAna.Utils
         private const double IndexScaleFactor = 10000;// results in absolute tolerance of 0.0001, environment for faster library searches
 
         /// <summary>
-        /// Truncates toward zero, so 500.12349 gives index 5001234. Masses above about 214748
-        /// overflow int.
+        /// Truncates toward zero, so 500.12349 gives index 5001234. The product is first rounded to
+        /// six decimals, so floating-point error does not drop 100.0011 to 1000010. Masses above
+        /// about 214748 overflow int.
         /// </summary>
         public static int CalculateIndex(double mass)
         {
-            return (int) (mass * IndexScaleFactor);
+            return (int) Math.Round(mass * IndexScaleFactor, 6);
         }
 
         /// <summary>
@@ -115,7 +116,7 @@ namespace MSAna.Utils
         /// </summary>
         public static string ExtractAccession(string fulltext)
         {
-            var pattern = @"[a-z]*[a-z]*\|*([A-z]*_*[0-Z]+)\|*(.+)";
+            var pattern = @"[a-z]*[a-z]*\|*([A-z]*_*[0-Z]+)\|*(.*)";
             var m = Regex.Match(fulltext, pattern);
             if (m.Success)
             {
