@@ -1,4 +1,4 @@
-// Does the host's part for the MS Ana node: creates it, sets the user's choices, sends it the query
+// Does the host's part for the search node: creates it, sets the user's choices, sends it the query
 // spectra of an MGF file, ends the input and prints the PSMs it stored.
 using System;
 using System.IO;
@@ -15,7 +15,7 @@ if (args.Length < 2)
 
 // The node keeps its AnaDB cache beside the library's folder, so it gets a copy of the library in
 // a working folder of its own.
-string work = Path.Combine(Path.GetTempPath(), "msana-nodehost-" + Guid.NewGuid().ToString("N"), "run");
+string work = Path.Combine(Path.GetTempPath(), "nodehost-" + Guid.NewGuid().ToString("N"), "run");
 string libraryCopy = Path.Combine(work, "library", Path.GetFileName(args[0]));
 Directory.CreateDirectory(Path.GetDirectoryName(libraryCopy));
 Directory.CreateDirectory(Path.Combine(work, "scratch"));

@@ -1,5 +1,5 @@
 // Stand-in for the Proteome Discoverer (Thermo) API: node attributes and parameter types, with
-// only the members the MS Ana node uses. Not the host's code.
+// only the members the search node uses. Not the host's code.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
