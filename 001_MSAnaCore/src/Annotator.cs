@@ -133,6 +133,7 @@ namespace MSAna.Core
 
             // totalPeaks is the size of the set that was actually used, picked or raw.
             totalPeaks = peaks.Count;
+            result["Total"] = new Tuple<int, double>(totalPeaks, ticPeaked.Last());
 
             int annotatedPeaks = 0;
             double annotationIntensity = 0;
@@ -439,7 +440,7 @@ namespace MSAna.Core
                         result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.immonium, i, i, 1, 0, null), nch, c13));
                     }
                 }
-                else if (Fragmentation)
+                if (Fragmentation)
                 {
                     if (aa.Code == 'R')
                     {

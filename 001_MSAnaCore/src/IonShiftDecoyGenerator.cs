@@ -60,11 +60,10 @@ namespace MSAna.Core
         public void CreateDecoyLibrary(string pathToWrite, SQLiteSpectrumAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
         {
             pathToWriteLib = pathToWrite;
-            // The CSV path comes from replacing ".msp" in the library path, so a path without
-            // ".msp" makes both writers append to the same file.
-            pathToWriteCsv = pathToWrite.Replace(".msp", ".csv");
+            // The CSV path is the library path with its extension changed to ".csv".
+            pathToWriteCsv = System.IO.Path.ChangeExtension(pathToWrite, ".csv");
             //check if the output is valid, need to check the file name
-            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(pathToWriteLib))) {
+            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(pathToWriteLib)))) {
                 throw new System.IO.IOException("Could not find the directory to write the decoy library in: " + pathToWrite);
             }
             if (System.IO.File.Exists(pathToWriteLib))
@@ -103,6 +102,9 @@ namespace MSAna.Core
             try
             {
                 alltaskToken = new CancellationTokenSource();
+                InputQueueLib = new BlockingCollection<Tuple<long, Spectrum>>();
+                OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
+                OutputQueueCsv = new BlockingCollection<string>();
                 inputTasks = new List<Task>();
                 processTasks = new List<Task>();
                 outputTasks = new List<Task>();
@@ -140,12 +142,13 @@ namespace MSAna.Core
                     }));
                 }
 
-                // The waits run in pipeline order. CompleteAdding on the input queue ends
-                // PushInputSpectrum's loop, so processTasks stops growing before it is waited on.
-                // The output queues close only after all processing tasks finish, which lets the
-                // writers drain and exit.
-                Task.WaitAll(inputTasks.ToArray());
+                // The waits run in pipeline order. The loaders are waited on first; CompleteAdding
+                // on the input queue then ends PushInputSpectrum's loop, so processTasks stops
+                // growing before it is waited on. The output queues close only after all
+                // processing tasks finish, which lets the writers drain and exit.
+                Task.WaitAll(inputTasks.Where(t => t != doInput).ToArray());
                 InputQueueLib.CompleteAdding();
+                doInput.Wait();
 
                 Task.WaitAll(processTasks.ToArray());
                 OutputQueueLib.CompleteAdding();
@@ -156,14 +159,14 @@ namespace MSAna.Core
             catch (Exception ex)
             {
                 // On failure every queue is closed, so no consumer blocks forever, and all tasks
-                // are joined before the error is rethrown.
+                // are joined, their own faults ignored, before the error is rethrown.
                 alltaskToken.Cancel();
                 InputQueueLib.CompleteAdding();
                 OutputQueueLib.CompleteAdding();
                 OutputQueueCsv.CompleteAdding();
-                Task.WaitAll(inputTasks.ToArray());
-                Task.WaitAll(processTasks.ToArray());
-                Task.WaitAll(outputTasks.ToArray());
+                try { Task.WaitAll(inputTasks.ToArray()); } catch (AggregateException) { }
+                try { Task.WaitAll(processTasks.ToArray()); } catch (AggregateException) { }
+                try { Task.WaitAll(outputTasks.ToArray()); } catch (AggregateException) { }
                 
                 throw new Exception(String.Format("Encountered an error while creating decoy spectra."), ex);
             }
@@ -217,6 +220,11 @@ namespace MSAna.Core
             var decoyPeptide = new PeptideAcid[length];
             bool pass = false;
             int shift = 1;
+            // Fewer than two inner residues have no other order, so no decoy is written.
+            if (length < 6)
+            {
+                return;
+            }
             //keep shifting until the seq is different. If you complete a round, ignore the spec
             while (!pass)
             {

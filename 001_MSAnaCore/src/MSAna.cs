@@ -90,10 +90,10 @@ namespace MSAna.Core {
 
             // Each query is scored on its own with local collections. Only hitCounter and results
             // are shared, through Interlocked and the lock.
-            Parallel.ForEach(searchSpaceMap, (query) => {
+            ParallelOptions parallelOptions = new ParallelOptions();
+            parallelOptions.MaxDegreeOfParallelism = Convert.ToInt32(Math.Ceiling(Environment.ProcessorCount * UsedCores * 2));
 
-                ParallelOptions parallelOptions = new ParallelOptions();
-                parallelOptions.MaxDegreeOfParallelism = Convert.ToInt32(Math.Ceiling(Environment.ProcessorCount * UsedCores * 2));
+            Parallel.ForEach(searchSpaceMap, parallelOptions, (query) => {
 
                 List<Tuple<long, Int32>> candidateList = query.Value;
                 Spectrum querySpectrumItem = querySpectrumData[query.Key];
@@ -236,7 +236,7 @@ namespace MSAna.Core {
 
                     Double[] saveAddScores = new Double[9];
 
-                    int totalQueryPeaks = candidateMasses.Count();
+                    int totalQueryPeaks = querySpectrumMasses.Count();
                     double kendallTau;
                     
                     // The dot product must be taken here, because GetPairedPeakRanks below sorts
@@ -651,15 +651,11 @@ namespace MSAna.Core {
             int n = totalIons;
             double q = 1 - p;
 
-            // Starts from the k-th term, then multiplies by p/q at each step to move from p^i
-            // q^(n-i) to p^(i+1) q^(n-i-1) without further powers.
-            Double term = FastPow(p, matchedIons) * FastPow(q, n - matchedIons);
-            Double ratio = p / q;
-
+            // Each term C(n,i) p^i q^(n-i) is taken in logs, so a first term that underflows
+            // does not zero the sum while later terms are large.
             for (int i = matchedIons; i <= n; i++) {
                 Double coeffBi = CalculateBinomialCoefficient(n, i);
-                retp += coeffBi * term;
-                term *= ratio;
+                retp += Math.Exp(Math.Log(coeffBi) + i * Math.Log(p) + (n - i) * Math.Log(q));
             }
             // An out-of-range sum returns 1 but leaves rawScore at its initial 1, so both outputs
             // agree.
@@ -924,7 +920,9 @@ namespace MSAna.Core {
                         // peak can contribute.
                         break;
                     }
-                    sumCoverage += upperBound - MzStart;
+                    // Only the part beyond the previous window's end is new.
+                    sumCoverage += Math.Max(0, upperBound - Math.Max(MzStart, lastEnd));
+                    lastEnd = MzEnd;
                 }
 
             }

@@ -60,8 +60,7 @@ namespace MSAna.Core
             var data = new List<AnnotatedSpectrum>();
             var index = 0;
             var readSpectrum = false;
-            // Not reset per block. A block with neither a TITLE scan nor a SCANS line keeps the
-            // previous block's number.
+            // Reset per block. A block with neither a TITLE scan nor a SCANS line gets 0.
             var scanNr = 0;
             AnnotatedSpectrum spectrum = null;
 
@@ -70,9 +69,9 @@ namespace MSAna.Core
             try
             {
                 var line = "";
-                // Checked before each read, so the call returns right after the numberToRead-th
-                // BEGIN IONS line.
-                while (index < numberToRead && (line = streamReader.ReadLine()) != null)
+                // Checked before each read, so the call returns once the numberToRead-th block
+                // has ended.
+                while ((index < numberToRead || (readSpectrum && spectrum != null)) && (line = streamReader.ReadLine()) != null)
                 {
                     // Outside a block, every line is ignored until the next BEGIN IONS.
                     if (readSpectrum || CheckStart(line, "BEGIN IONS"))
@@ -87,6 +86,7 @@ namespace MSAna.Core
                             }
 
                             readSpectrum = true;
+                            scanNr = 0;
                             spectrum = new AnnotatedSpectrum();
                             peaks = new Dictionary<int, double>();
 
@@ -148,8 +148,17 @@ namespace MSAna.Core
                         else if (CheckStart(line, "SCAN"))
                         {
                             // A SCANS line after TITLE overrides the scan number taken from the
-                            // title.
-                            scanNr = ParseScan(line);
+                            // title. One that is no single number abandons the block.
+                            try
+                            {
+                                scanNr = ParseScan(line);
+                            }
+                            catch (Exception e)
+                            {
+                                log.Debug(string.Format("Skipping spectrum at scan [{0}]. Issue while parsing scan number {1}.", scanNr, line));
+                                log.Debug(e.ToString());
+                                readSpectrum = false;
+                            }
                         }
                         else if (CheckStart(line, "SEQ"))
                         {
@@ -310,12 +319,12 @@ namespace MSAna.Core
         }
 
         /// <summary>
-        /// Skips the 7 characters of "CHARGE=" and keeps what precedes the first '+'. So
-        /// "CHARGE=2+" gives 2, and "CHARGE=" gives 0.
+        /// Skips the 7 characters of "CHARGE=" and keeps what precedes the first '+' or '-'. So
+        /// "CHARGE=2+" and "CHARGE=2-" give 2, and "CHARGE=" gives 0.
         /// </summary>
         private static short ParseCharge(string line)
         {
-            var index = line.IndexOf("+", System.StringComparison.Ordinal);
+            var index = line.IndexOfAny(new[] { '+', '-' });
             string part = line.Substring(7);
             if (index != -1)
                 part = line.Substring(7, index - 7);

@@ -123,7 +123,7 @@ namespace MSAna.Core
                 case Ion.y: sb.Append("y" + dist); break;
                 case Ion.z: sb.Append("z" + dist); break;
                 case Ion.immonium:
-                    if (dist == 1)
+                    if (dist == 0)
                         sb.Append("im" + FragmentStart);
                     else
                         sb.Append("im" + FragmentStart + ":" + FragmentEnd);

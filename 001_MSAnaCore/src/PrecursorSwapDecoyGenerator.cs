@@ -63,7 +63,7 @@ namespace MSAna.Core
         public void CreateDecoyLibrary(string pathToWrite, SQLiteSpectrumAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
         {
             //check if the output is valid, need to check the file name
-            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(pathToWrite))) {
+            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(pathToWrite)))) {
                 throw new System.IO.IOException("Could not find the directory to write the decoy library in: " + pathToWrite);
             }
             if (System.IO.File.Exists(pathToWrite)) {
@@ -133,6 +133,8 @@ namespace MSAna.Core
             }
 
             taskTokenSource = new CancellationTokenSource();
+            InputQueueLib = new BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>>();
+            OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
 
             //Multi-Threaded part
             try
@@ -180,8 +182,8 @@ namespace MSAna.Core
                 taskTokenSource.Cancel();
                 InputQueueLib.CompleteAdding();
                 OutputQueueLib.CompleteAdding();
-                processTask.Wait();
-                outputTask.Wait();
+                // The tasks' own faults are ignored, so the original error is the one rethrown.
+                try { Task.WaitAll(processTask, outputTask); } catch (AggregateException) { }
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;
             }

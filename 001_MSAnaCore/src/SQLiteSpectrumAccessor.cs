@@ -48,7 +48,7 @@ namespace MSAna.Core
             InitializeDatabase(databaseFile);
             _dataContainer = dataContainer;
             // Charges 1 to MAX_CHARGE each get an empty map and m/z set. A record or query with a
-            // charge outside that range makes the dictionary lookup throw KeyNotFoundException.
+            // charge outside that range is left out of the search space and has no candidates.
             for (short i = 1; i < MAX_CHARGE + 1; i++)
             {
                 searchSpaceMap.Add(i, new Dictionary<double, List<Tuple<long, int>>>());
@@ -87,10 +87,10 @@ namespace MSAna.Core
                 // The tables are created unconditionally, which works because the database is
                 // always new at this point.
                 _connection.Open();
-                var headercmd = new SQLiteCommand("create table header (id INT NOT NULL PRIMARY KEY, precursor DOUBLE, charge INT2, sequence VARCHAR(50), processed BOOLEAN)", _connection);
-                headercmd.ExecuteNonQuery();
-                var datacmd = new SQLiteCommand("create table data (id INT NOT NULL PRIMARY KEY, spectrum TEXT)", _connection);
-                datacmd.ExecuteNonQuery();
+                using (var headercmd = new SQLiteCommand("create table header (id INT NOT NULL PRIMARY KEY, precursor DOUBLE, charge INT2, sequence VARCHAR(50), processed BOOLEAN)", _connection))
+                    headercmd.ExecuteNonQuery();
+                using (var datacmd = new SQLiteCommand("create table data (id INT NOT NULL PRIMARY KEY, spectrum TEXT)", _connection))
+                    datacmd.ExecuteNonQuery();
             }
 
             catch(Exception e)
@@ -113,9 +113,10 @@ namespace MSAna.Core
             {
                 foreach (var rc in records)
                 {
-                    // The same command object is reused for each record. AddWithValue appends to
-                    // its parameter collection on every pass instead of replacing it.
+                    // The same command object is reused for each record, so its parameters are
+                    // cleared before this record's values are added.
                     cmd.CommandText = cmdHeaderText;
+                    cmd.Parameters.Clear();
                     cmd.Parameters.AddWithValue("@id", rc.Id);
                     cmd.Parameters.AddWithValue("@precursor", rc.Mass);
                     cmd.Parameters.AddWithValue("@charge", rc.Charge);
@@ -171,7 +172,8 @@ namespace MSAna.Core
         /// </summary>
         private void InsertRecordIntoSpace(short charge, double mz, int unimod, long id)
         {
-            var ssMap = searchSpaceMap[charge];
+            if (!searchSpaceMap.TryGetValue(charge, out var ssMap))
+                return;
             List<Tuple<long, int>> item;
             if (!ssMap.TryGetValue(mz, out item)) // precursor not found
             {
@@ -187,24 +189,28 @@ namespace MSAna.Core
             string cmd2Text = "UPDATE header SET processed = @processed Where id = @id";
             using (var transaction = _connection.BeginTransaction())
             {
-                // The insert and the update for a single entry run in order, but different entries
-                // run concurrently on the one shared connection.
+                // Entries are serialized concurrently, but the insert and the update run under a
+                // lock, one entry at a time, because the shared connection is not thread-safe.
                 Parallel.ForEach(data, entry =>
                 {
-                    using (var cmd = new SQLiteCommand(_connection))
+                    string spectrum = SerializeSpectrum(entry.Item2);
+                    lock (_connection)
                     {
-                        cmd.CommandText = cmdText;
-                        cmd.Parameters.AddWithValue("@id", entry.Item1);
-                        cmd.Parameters.AddWithValue("@spectrum", SerializeSpectrum(entry.Item2));
-                        cmd.ExecuteNonQuery();
-                    }
+                        using (var cmd = new SQLiteCommand(_connection))
+                        {
+                            cmd.CommandText = cmdText;
+                            cmd.Parameters.AddWithValue("@id", entry.Item1);
+                            cmd.Parameters.AddWithValue("@spectrum", spectrum);
+                            cmd.ExecuteNonQuery();
+                        }
 
-                    using (var cmd = new SQLiteCommand(_connection))
-                    {
-                        cmd.CommandText = cmd2Text;
-                        cmd.Parameters.AddWithValue("@id", entry.Item1);
-                        cmd.Parameters.AddWithValue("@processed", true);
-                        cmd.ExecuteNonQuery();
+                        using (var cmd = new SQLiteCommand(_connection))
+                        {
+                            cmd.CommandText = cmd2Text;
+                            cmd.Parameters.AddWithValue("@id", entry.Item1);
+                            cmd.Parameters.AddWithValue("@processed", true);
+                            cmd.ExecuteNonQuery();
+                        }
                     }
                 });
 
@@ -216,16 +222,16 @@ namespace MSAna.Core
 
         public void CreateIndex()
         {
-            var indexCmd = new SQLiteCommand("CREATE INDEX Idx1 ON header (id);", _connection);
-            indexCmd.ExecuteNonQuery();
-            indexCmd = new SQLiteCommand("CREATE INDEX Idx2 ON data (id);", _connection);
-            indexCmd.ExecuteNonQuery();
+            using (var indexCmd = new SQLiteCommand("CREATE INDEX Idx1 ON header (id);", _connection))
+                indexCmd.ExecuteNonQuery();
+            using (var indexCmd = new SQLiteCommand("CREATE INDEX Idx2 ON data (id);", _connection))
+                indexCmd.ExecuteNonQuery();
         }
 
         public IEnumerable<Tuple<long, Spectrum>> GetSpectrumData(IEnumerable<long> IDs)
         {
-            // The array is sized by the requested ids. Ids missing from the table leave null
-            // slots, which the parallel loop below would dereference.
+            // The array is sized by the requested ids. Ids missing from the table, or repeated,
+            // leave null slots at its end, so only the filled slots are deserialized.
             Tuple<long, string>[] rawResults = new Tuple<long, string>[IDs.Count()];
             ConcurrentBag<Tuple<long, Spectrum>> fetchedSpectra = new ConcurrentBag<Tuple<long, Spectrum>>();
             // The ids are joined straight into the IN clause. An empty sequence produces "in ()".
@@ -244,7 +250,7 @@ namespace MSAna.Core
                     ++count;
                 }
 
-                Parallel.ForEach(rawResults, entry =>
+                Parallel.ForEach(rawResults.Take(count), entry =>
                 {
                     long id = entry.Item1;
                     var spectrum = DeserializeSpectrum(entry.Item2);
@@ -369,8 +375,8 @@ namespace MSAna.Core
                 List<Tuple<long, int>> result = new List<Tuple<long, int>>();
                 // The charge chooses the map, so only candidates of the same charge are ever
                 // returned.
-                var ssMap = searchSpaceMap[query.Value.Item2];
-                var mzspace = mzSpace[query.Value.Item2];
+                var ssMap = searchSpaceMap.GetValueOrDefault(query.Value.Item2);
+                var mzspace = mzSpace.GetValueOrDefault(query.Value.Item2, new SortedSet<double>());
                 double lb = ChemicalUtils.CalculateLowerBound(query.Value.Item1, precursorTol);
                 double ub = ChemicalUtils.CalculateUpperBound(query.Value.Item1, precursorTol);
                 // GetViewBetween includes both bounds and throws if lb is greater than ub.
@@ -508,7 +514,7 @@ namespace MSAna.Core
 
                 readerTasks.Add(Task.Factory.StartNew(() =>
                 {
-                    foreach (var entry in collector.GetConsumingEnumerable())
+                    foreach (var entry in collector.GetConsumingEnumerable(alltaskToken.Token))
                     {
                         // processTasks is a plain List that is appended from the reader task. It
                         // is waited on only after the reader has finished, so by then it is
@@ -534,17 +540,18 @@ namespace MSAna.Core
 
             catch (Exception e)
             {
+                // Cancelling also ends the reader's consuming loop when the producer failed before
+                // completing the collector. The tasks' own faults are ignored, so the wrapping
+                // exception below is thrown.
                 alltaskToken.Cancel();
-                // A faulted task makes these waits throw again, so the wrapping exception below is
-                // not reached.
-                Task.WaitAll(collectorTasks.ToArray());
-                Task.WaitAll(readerTasks.ToArray());
-                Task.WaitAll(processTasks.ToArray());
+                try { Task.WaitAll(collectorTasks.ToArray()); } catch (AggregateException) { }
+                try { Task.WaitAll(readerTasks.ToArray()); } catch (AggregateException) { }
+                try { Task.WaitAll(processTasks.ToArray()); } catch (AggregateException) { }
                 throw new Exception(String.Format("Encountered an error while creating decoy spectra."), e);
             }
             finally
             {
-                // Disposing a task that has not completed throws InvalidOperationException.
+                // Every task has completed here, so disposing them does not throw.
                 foreach (var c in collectorTasks) c.Dispose();
                 foreach (var r in readerTasks) r.Dispose();
                 foreach (var p in processTasks) p.Dispose();

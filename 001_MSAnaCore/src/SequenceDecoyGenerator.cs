@@ -103,10 +103,9 @@ namespace MSAna.Core
         public void CreateDecoyLibrary(String pathToWrite, SQLiteSpectrumAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
         {
             pathToWriteLib = pathToWrite;
-            // The CSV sits next to the library, with ".msp" replaced by ".csv". A path without
-            // ".msp" would give the CSV the same path as the library.
-            pathToWriteCsv = pathToWrite.Replace(".msp", ".csv");
-            if (!Directory.Exists(Path.GetDirectoryName(pathToWriteLib)))
+            // The CSV sits next to the library, with the extension changed to ".csv".
+            pathToWriteCsv = Path.ChangeExtension(pathToWrite, ".csv");
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(pathToWriteLib))))
                 throw new IOException("Could not find the directory to write the decoy library in: " + pathToWrite);
 
             // Both writers append to their files, so any earlier output is deleted first to keep
@@ -117,6 +116,9 @@ namespace MSAna.Core
                 File.Delete(pathToWriteCsv);
 
             alltaskToken = new CancellationTokenSource();
+            InputQueueLib = new BlockingCollection<Tuple<long, Spectrum>>();
+            OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
+            OutputQueueCsv = new BlockingCollection<string>();
             inputTasks = new List<Task>();
             processTasks = new List<Task>();
             outputTasks = new List<Task>();
@@ -162,11 +164,13 @@ namespace MSAna.Core
                 inputTasks.Add(getTask);
 
                 // The waits must stay in this order. PushInputSpectrum is one of the input tasks,
-                // and it only finishes once InputQueueLib is completed and drained, so all process
-                // tasks exist before processTasks is waited on. The output queues can only be
-                // closed after every producer has finished, or late decoys would be lost.
-                Task.WaitAll(inputTasks.ToArray());
+                // and it only finishes once InputQueueLib is completed and drained, so the loader
+                // is waited on before the queue is completed, and PushInputSpectrum after it; then
+                // all process tasks exist before processTasks is waited on. The output queues can
+                // only be closed after every producer has finished, or late decoys would be lost.
+                getTask.Wait();
                 InputQueueLib.CompleteAdding();
+                pushTask.Wait();
                 Task.WaitAll(processTasks.ToArray());
                 OutputQueueLib.CompleteAdding();
                 OutputQueueCsv.CompleteAdding();
@@ -180,9 +184,9 @@ namespace MSAna.Core
                 InputQueueLib.CompleteAdding();
                 OutputQueueLib.CompleteAdding();
                 OutputQueueCsv.CompleteAdding();
-                Task.WaitAll(inputTasks.ToArray());
-                Task.WaitAll(processTasks.ToArray());
-                Task.WaitAll(outputTasks.ToArray());
+                try { Task.WaitAll(inputTasks.ToArray()); } catch (AggregateException) { }
+                try { Task.WaitAll(processTasks.ToArray()); } catch (AggregateException) { }
+                try { Task.WaitAll(outputTasks.ToArray()); } catch (AggregateException) { }
                 throw new Exception($"Encountered an error while creating decoy spectra.", e);
             }
             finally
@@ -265,6 +269,9 @@ namespace MSAna.Core
             PeptideAcid[] decoysequence = new PeptideAcid[length];
             bool success = false;
             int[] indices = Enumerable.Range(0, length).ToArray();
+            // A core of fewer than two residues has no other order, so there is no decoy.
+            if (length < 6)
+                return new PeptideAcid[0];
 
             while (!success)
             {

@@ -24,7 +24,7 @@ namespace MSAna.Core
 
             if (comparer == null)
             {
-                comparer = Comparer<TKey>.Default;
+                comparer = sortedList.Comparer;
             }
 
             return Array.BinarySearch<TKey>(keyArray, keyToFind, comparer);

@@ -62,7 +62,7 @@ namespace MSAna.Core
         /// <param name="subsetOfLibraryIDs">The subset of library IDs to create the library for.</param>
         public void CreateDecoyLibrary(String pathToWrite, SQLiteSpectrumAccessor libraryDataAccess, IEnumerable<long> subsetOfLibraryIDs)
         {
-            if (!Directory.Exists(Path.GetDirectoryName(pathToWrite)))
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(pathToWrite))))
                 throw new IOException("Could not find the directory to write the decoy library in: " + pathToWrite);
 
             if (File.Exists(pathToWrite))
@@ -75,11 +75,11 @@ namespace MSAna.Core
             // subset must be present in both.
             Dictionary<long, Int16> chargeMapping = libraryDataAccess.GetChargeMappingBasedOnID();
             Dictionary<long, double> mzMapping = libraryDataAccess.GetMZMappingBasedOnID();
-            bool decoyAssigned = false;
+            bool decoyAssigned = subset.Count < 2;
             // Pairing is greedy over the sorted IDs. The smallest remaining ID is paired with the
             // first later ID that has the same charge and a precursor m/z more than 8 away. An ID
             // with no such partner is dropped and gets no decoy. The loop stops when fewer than
-            // two IDs remain, so one ID can be left unpaired.
+            // two IDs remain, so one ID can be left unpaired, and does not start with fewer.
             while (!decoyAssigned)
             {
                 SortedSet<long>.Enumerator e = subset.GetEnumerator();
@@ -122,6 +122,8 @@ namespace MSAna.Core
             }
 
             taskTokenSource = new CancellationTokenSource();
+            InputQueueLib = new BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>>();
+            OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
             try
             {
                 processTask = Task.Factory.StartNew(() => { ProcessSpectrumPair(); }, taskTokenSource.Token);
@@ -166,12 +168,11 @@ namespace MSAna.Core
             catch (Exception e)
             {
                 // Completing both queues lets the consuming loops end, so the waits return before
-                // the exception is rethrown.
+                // the exception is rethrown; their own faults are ignored.
                 taskTokenSource.Cancel();
                 InputQueueLib.CompleteAdding();
                 OutputQueueLib.CompleteAdding();
-                processTask.Wait();
-                outputTask.Wait();
+                try { Task.WaitAll(processTask, outputTask); } catch (AggregateException) { }
                 throw e;
             }
             finally

@@ -78,10 +78,10 @@ namespace MSAna.Core
                     throw new ArgumentOutOfRangeException($"Spectral library file is not in .msp format. Only libraries in .msp format are supported");
                 }
 
-                // Blocks, polling every five seconds, until the file can be opened and has at
-                // least one character; a file that never becomes readable stalls this call
-                // indefinitely.
-                while (!CheckFileAccess(libraryFile))
+                // Blocks, polling every five seconds, while a file with content cannot be opened;
+                // a missing file goes on to the not-found handler and an empty one yields no
+                // records.
+                while (File.Exists(libraryFile) && new FileInfo(libraryFile).Length > 0 && !CheckFileAccess(libraryFile))
                 {
                     Thread.Sleep(5000);
                 }
@@ -130,9 +130,9 @@ namespace MSAna.Core
                             // "Name: PEPTIDE/2" gives sequence "PEPTIDE" and charge 2.
                             string[] nameL = line.Substring(5).Trim().Split('/');
                             sequence = nameL[0];
-                            // If the charge text is not a valid short, TryParse leaves the charge
-                            // at 0.
-                            short.TryParse(nameL[1], out precursorCharge);
+                            // If the charge text is missing or not a valid short, TryParse leaves
+                            // the charge at 0.
+                            short.TryParse(nameL.Length > 1 ? nameL[1] : "", out precursorCharge);
                         }
                         else if (line.StartsWith("Comment:"))
                         {
@@ -142,7 +142,7 @@ namespace MSAna.Core
                             Match comMatcher = Regex.Match(line, comPatternPRTC);
                             if (comMatcher.Success)
                             {
-                                precursorMZ = double.Parse(comMatcher.Groups[1].Value);
+                                precursorMZ = double.Parse(comMatcher.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                             }
                         }
 
@@ -181,6 +181,15 @@ namespace MSAna.Core
 
             // Add to the index
             libraryIndex.Add(spectrumID, new Tuple<int, int, short>(fileID, blockOffset, blockLength));
+
+            // Fill the lookup maps the getters return
+            libraryMZ.Add(precursorMZ);
+            libraryIDtoMZ.Add(spectrumID, precursorMZ);
+            libraryIDtoCharge.Add(spectrumID, precursorCharge);
+            if (!libraryMZtoID.TryGetValue(precursorMZ, out var mzIDs))
+                libraryMZtoID.Add(precursorMZ, mzIDs = new List<Tuple<long, short>>());
+            mzIDs.Add(new Tuple<long, short>(spectrumID, precursorCharge));
+            libraryIDtoSequence.Add(spectrumID, sequence);
 
             return record;
         }
@@ -369,9 +378,11 @@ namespace MSAna.Core
             catch (Exception ex)
             {
                 // Cancelling stops tasks that have not started yet, and completing the collection
-                // lets a blocked consumer finish instead of waiting forever.
+                // lets a blocked consumer finish instead of waiting forever. The started tasks
+                // are joined, so none is disposed while it runs.
                 tokenSource.Cancel();
                 collector.CompleteAdding();
+                try { Task.WaitAll(parsingThreads.ToArray()); } catch (AggregateException) { }
                 throw new Exception($"Error while parsing spectra from library file {fileName}.", ex);
             }
             finally

@@ -156,9 +156,16 @@ namespace MSAna.Core
 
                         foreach (AnnotatedSpectrum spec in peaks)
                         {
-                            // Add waits while a bounded collector is full. If adding is completed
-                            // meanwhile, it throws, and that is logged and rethrown below.
-                            collector.Add(new Tuple<long, Spectrum>(spec.spectrumID, spec));
+                            // Add waits while a bounded collector is full. Cancellation, or the
+                            // collector being completed meanwhile, ends the stream silently.
+                            try
+                            {
+                                collector.Add(new Tuple<long, Spectrum>(spec.spectrumID, spec), token);
+                            }
+                            catch (Exception e) when (e is OperationCanceledException || collector.IsAddingCompleted)
+                            {
+                                return;
+                            }
                         }
 
                         // The next file's parser starts from this counter. Adding lastRead + 1 per

@@ -16,7 +16,7 @@ namespace MSAna.Tests
     {
         public NodeTests() { TestData.Init(); }
 
-        static AnaLibrarySearch RunNode(Action<AnaLibrarySearch> choices, IEnumerable<Tuple<string, bool>> queries = null, int perDelivery = 8, double precursorOffset = 0)
+        static AnaLibrarySearch RunNode(Action<AnaLibrarySearch> choices, IEnumerable<Tuple<string, bool>> queries = null, int perDelivery = 8, double precursorOffset = 0, Action afterInitialized = null)
         {
             string work = Path.Combine(TestData.TempDir(), "run");
             string library = Path.Combine(work, "library");
@@ -30,6 +30,7 @@ namespace MSAna.Tests
             node.DecoySearch.Value = true;
             choices(node);
             node.OnNodeInitialized();
+            afterInitialized?.Invoke();
             for (int i = 0; i < spectra.Count; i += perDelivery)
             {
                 var delivery = new MassSpectrumCollection();
@@ -70,10 +71,12 @@ namespace MSAna.Tests
             Assert.Equal(2, mod.ModificationID);
             Assert.Equal(2, mod.Position);
 
-            // A query 3.4 ppm off is found with the default 10 ppm, not with the user's 2 ppm.
+            // A query 3.4 ppm off is found with the default 10 ppm, not with the user's 2 ppm, even
+            // when another node with the default is set up in between.
             var query = new[] { Tuple.Create("AEFVEVTK", false) };
             Assert.NotEmpty(RunNode(n => { }, query, precursorOffset: 0.0015).ProcessingServices.PeptideSpectrumMatchService.TargetMatches);
-            Assert.Empty(RunNode(n => n.PrecursorTolerance.Value.Tolerance = 2, query, precursorOffset: 0.0015).ProcessingServices.PeptideSpectrumMatchService.TargetMatches);
+            Assert.Empty(RunNode(n => n.PrecursorTolerance.Value.Tolerance = 2, query, precursorOffset: 0.0015,
+                afterInitialized: () => RunNode(n => { }, query, precursorOffset: 0.0015)).ProcessingServices.PeptideSpectrumMatchService.TargetMatches);
         }
 
         // Job 2

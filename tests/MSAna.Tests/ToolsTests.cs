@@ -34,6 +34,8 @@ namespace MSAna.Tests
             Assert.Equal(7, breakdown["y"].Item1);
             Assert.Equal(6, breakdown["b"].Item1);
             Assert.Equal(0, Annotator.GetAnnotationBreakdown(spectrum, null, false)["Annotated"].Item1);
+            Assert.Equal("[im3]1+", new PeakAnnotation(Ion.immonium, 3, 3, 1, 0).ToString());
+            Assert.Equal("[im3:4]1+", new PeakAnnotation(Ion.immonium, 3, 4, 1, 0).ToString());
         }
 
         [Fact]
@@ -44,6 +46,11 @@ namespace MSAna.Tests
             Func<Ion, int, bool> has = (ion, end) => Annotator.GetPossibleAnnotations(spectrum, MStype.HCD).Any(a => a.Type == ion && a.FragmentStart == 0 && a.FragmentEnd == end);
             Assert.True(has(Ion.a, 2));
             Assert.False(has(Ion.b, 1));
+            // The lysine gives its side-chain ion.
+            Assert.Contains(Annotator.GetPossibleAnnotations(spectrum, MStype.HCD), a => a.Type == Ion.other && a.FragmentStart == 10);
+            // Site rules: Carbamyl fits any residue, but not a terminus.
+            Assert.True(Modification.ModTable["Carbamyl"].CheckSite(AminoAcid.AvailableAA['K']));
+            Assert.False(Modification.ModTable["Carbamyl"].CheckSite(AminoAcid.AvailableAA['<']));
             spectrum.Peptide[1].Modifications.Add(Modification.ModTable["Carbamidomethyl"]);
             Assert.False(has(Ion.a, 2));
             Assert.True(has(Ion.a, 1));
@@ -107,6 +114,11 @@ namespace MSAna.Tests
             var masses = new SortedSet<double> { 300, 400, 500 };
             Assert.Equal(1, StatisticalUtils.CalculateAnaAmandaPValue(masses, masses, 0, Ppm20));
             Assert.True(StatisticalUtils.CalculateAnaAmandaPValue(masses, masses, 3, Ppm20) < 1e-6);
+            // Windows covering 99 % of the range make one hit in 200 all but certain, although
+            // the chance of exactly one is below the smallest double.
+            var trials = new SortedSet<double>(Enumerable.Range(0, 200).Select(i => 100 + 5.0 * i));
+            var dense = new SortedSet<double>(Enumerable.Range(0, 1000).Select(i => 99.5 + 1.0 / 0.99 * i));
+            Assert.True(StatisticalUtils.CalculateAnaAmandaPValue(trials, dense, 1, new Tolerance(0.5, "DA")) > 0.5);
         }
 
         // Job 14
@@ -147,6 +159,8 @@ namespace MSAna.Tests
             var list = new SortedList<double, int> { { 1.0, 0 }, { 2.0, 0 }, { 4.0, 0 } };
             Assert.Equal(1, list.BinarySearch(2.0));
             Assert.Equal(~2, list.BinarySearch(3.0));
+            var descending = new SortedList<double, int>(Comparer<double>.Create((x, y) => y.CompareTo(x))) { { 1.0, 0 }, { 2.0, 0 }, { 4.0, 0 } };
+            Assert.Equal(0, descending.BinarySearch(4.0));
         }
     }
 }

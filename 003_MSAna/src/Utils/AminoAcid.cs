@@ -64,18 +64,12 @@ namespace MSAna.Utils
             this.MonoMass = MonoMass;
         }
 
-        /// <summary>
-        /// "Name" is written twice, so the output has a duplicate key.
-        /// </summary>
         public string ToJson()
         {
             StringWriter sw = new StringWriter();
             var writer = new JsonTextWriter(sw);
 
             writer.WriteStartObject();
-
-            writer.WritePropertyName("Name");
-            writer.WriteValue(this.Name);
 
             writer.WritePropertyName("Name");
             writer.WriteValue(this.Name);

@@ -82,12 +82,11 @@ namespace MSAna.Utils
         }
 
         /// <summary>
-        /// Sites contributes its reference hash, so equal modifications can hash differently.
+        /// Equals compares only Unimod, so only Unimod contributes to the hash.
         /// </summary>
         public override int GetHashCode()
         {
-            return 0 + this.Unimod.GetHashCode() + this.Name.GetHashCode() +
-                                    this.DeltaMonoMass.GetHashCode() + this.Position.GetHashCode() + this.Sites.GetHashCode();
+            return this.Unimod.GetHashCode();
         }
 
         /// <summary>
@@ -172,8 +171,12 @@ namespace MSAna.Utils
                 return true;
             }
 
-            // Terminus markers and unknown codes map to A through SiteFromChar.
-            ModSite siteCode= Modification.SiteFromChar(aa.Code);
+            // Terminus markers and unknown codes match no site.
+            ModSite siteCode;
+            if (!ModSite.TryParse(aa.Code.ToString(), true, out siteCode))
+            {
+                return false;
+            }
 
             foreach (ModSite site in this.Sites){
                 if (this.Sites.Contains(siteCode))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using MSAna.Core;
@@ -99,9 +100,8 @@ namespace MSAna.Utils
                         if (segment.StartsWith("Parent="))
                         {
                             double precursormz = 0;
-                            // Parsed with the current culture, so a comma-decimal culture may read
-                            // the value differently.
-                            if (!double.TryParse(segment.Substring(7), out precursormz))
+                            // Parsed with the invariant culture, as the file writes it.
+                            if (!double.TryParse(segment.Substring(7), NumberStyles.Float, CultureInfo.InvariantCulture, out precursormz))
                             {
                                 throw new Exception(string.Format("Cannot parse precursor m/z in line '{0}'.", line));
                             }
@@ -135,12 +135,12 @@ namespace MSAna.Utils
                                     {
                                         spectrum.Peptide[0].Modifications.Add(modification);
                                     }
-                                    else if (position == spectrum.Peptide.Length - 1 && modification.Position == Modification.ModPosition.CTerm)
+                                    else if (position == spectrum.Peptide.Length - 2 && modification.Position == Modification.ModPosition.CTerm)
                                     {
-                                        // A C-terminal modification goes on the entry before the
-                                        // last one, the inverse of the position arithmetic in
+                                        // A C-terminal modification on the last residue goes on the
+                                        // closing entry, the inverse of the position arithmetic in
                                         // EncodeModifications.
-                                        spectrum.Peptide[spectrum.Peptide.Length - 2].Modifications.Add(modification);
+                                        spectrum.Peptide[spectrum.Peptide.Length - 1].Modifications.Add(modification);
                                     }
                                     else
                                     {
@@ -158,7 +158,8 @@ namespace MSAna.Utils
 
                         if (segment.StartsWith("Protein="))
                         {
-                            spectrum.Proteins.Add(segment.Substring(8));
+                            // Several proteins are written joined with ';'.
+                            spectrum.Proteins.UnionWith(segment.Substring(8).Split(';'));
                             continue;
                         }
 
@@ -195,11 +196,11 @@ namespace MSAna.Utils
                     {
                         double mass = 0;
                         double intensity = 0;
-                        if (!double.TryParse(peakLine[0], out mass))
+                        if (!double.TryParse(peakLine[0], NumberStyles.Float, CultureInfo.InvariantCulture, out mass))
                         {
                             throw new Exception(string.Format("Cannot parse peak m/z value in line '{0}'.", line));
                         }
-                        if (!double.TryParse(peakLine[1], out intensity))
+                        if (!double.TryParse(peakLine[1], NumberStyles.Float, CultureInfo.InvariantCulture, out intensity))
                         {
                             throw new Exception(string.Format("Cannot parse peak intensity value in line '{0}'.", line));
                         }
@@ -265,9 +266,8 @@ namespace MSAna.Utils
                 protein += protid;
             }
 
-            // Proteins are joined with ';' but read back as one Protein= entry, so several
-            // proteins come back as a single string.
-            writer.WriteLine("Comment: Charge=" + spectrum.Charge + " Parent=" + spectrum.PrecursorMZ + " Mods=" + mod + " Protein=" + protein + " Scan=" + spectrum.Scan);
+            // Proteins are joined with ';', and the parser splits them again.
+            writer.WriteLine("Comment: Charge=" + spectrum.Charge + " Parent=" + spectrum.PrecursorMZ.ToString(CultureInfo.InvariantCulture) + " Mods=" + mod + " Protein=" + protein + " Scan=" + spectrum.Scan);
 
             SortedSet<double> masses = spectrum.Masses;
             writer.WriteLine("Num peaks: " + masses.Count);
@@ -275,7 +275,7 @@ namespace MSAna.Utils
             {
                 // Peaks are looked up by the same index bin used when parsing, so each mass in
                 // Masses must have a bin in Peaks.
-                writer.WriteLine(mass.ToString("F4") + "\t" + spectrum.Peaks[ChemicalUtils.CalculateIndex(mass)].ToString("F2"));
+                writer.WriteLine(mass.ToString("F4", CultureInfo.InvariantCulture) + "\t" + spectrum.Peaks[ChemicalUtils.CalculateIndex(mass)].ToString("F2", CultureInfo.InvariantCulture));
             }
 
             writer.WriteLine();
@@ -334,7 +334,8 @@ namespace MSAna.Utils
                                 break;
                             }
 
-                            if (position == length - 1 && mod.Position == Modification.ModPosition.CTerm)
+                            // length counts both terminal markers, so the last residue is at length - 3.
+                            if (position == length - 3 && mod.Position == Modification.ModPosition.CTerm)
                             {
                                 modifications.Add(new Tuple<int, Modification>(position, mod));
                                 break;

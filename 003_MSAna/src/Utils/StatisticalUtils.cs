@@ -127,18 +127,13 @@ namespace MSAna.Utils
             int trials = massesA.Count;
 
             double pow = 1 - matchProb;
-            // The first term p^k (1-p)^(n-k) is updated by multiplying by p/(1-p) at each step, so
-            // powers are not recomputed. It stops once the term underflows to 0.
-            double startValue = FastPow(matchProb, matches) * FastPow(pow, trials - matches);
-            double fraction = matchProb / pow;
-
+            // Each term C(n,i) p^i (1-p)^(n-i) is taken in logs, so a first term that underflows
+            // does not end the sum while later terms are large.
             for (int i = matches; i <= trials; i++)
             {
                 double combis = CalculateBinomialCoefficient(trials, i);
 
-                p += combis * startValue;
-                startValue *= fraction;
-                if (startValue == 0) break;
+                p += Math.Exp(Math.Log(combis) + i * Math.Log(matchProb) + (trials - i) * Math.Log(pow));
             }
 
             // Out-of-range or NaN results become 1, and an exact 0 becomes double.Epsilon, so
@@ -197,7 +192,9 @@ namespace MSAna.Utils
                     // the loop can stop.
                     if (start >= upperBound) break;
 
-                    totalMass += (upperBound - start);
+                    // Only the part beyond the previous window's end is new.
+                    totalMass += Math.Max(0, upperBound - Math.Max(start, peakEndPos));
+                    peakEndPos = end;
                 }
             }
             return totalMass;

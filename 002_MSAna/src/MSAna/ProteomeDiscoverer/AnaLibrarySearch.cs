@@ -474,7 +474,7 @@ namespace MSAna.ProteomeDiscoverer
 
         public static object blockLibraryImporterThread = new object();
 
-        private static SearchParameters parameters;
+        private SearchParameters parameters;
         private ConcurrentDictionary<int, string> openDiscovererLibraries = new ConcurrentDictionary<int, string>();
         private SpectrumLibraryData spectrumLibraryData = new SpectrumLibraryData();
 
@@ -485,7 +485,7 @@ namespace MSAna.ProteomeDiscoverer
         private int maximumBatchSize;
         private ILogger log;
 
-        private static string usedPercantageCores;
+        private string usedPercantageCores;
 
         private IEnumerable<PD.SpectrumLibrary> SpectrumLibraries;
         private FastaFile[] FastaDatabases;
@@ -902,7 +902,7 @@ namespace MSAna.ProteomeDiscoverer
             });
         }
 
-        public static IEnumerable<Spectrum> GetSpectraFromMassSpectrumCollection(MassSpectrumCollection spectrumCollection, bool processSpectra)
+        public IEnumerable<Spectrum> GetSpectraFromMassSpectrumCollection(MassSpectrumCollection spectrumCollection, bool processSpectra)
         {
             foreach (MassSpectrum currentSpectrum in spectrumCollection)
             {
@@ -925,7 +925,8 @@ namespace MSAna.ProteomeDiscoverer
         {
             try
             {
-                if (NodeIsCompleted)
+                // Without any spectra sent, nothing was started and there is nothing to search.
+                if (NodeIsCompleted || InputTasks == null)
                 {
                     return;
                 }
@@ -972,9 +973,14 @@ namespace MSAna.ProteomeDiscoverer
             }
             lock (this)
             {
+                // Checked again under the lock, so a second failing path does not clean up again.
+                if (NodeIsCompleted)
+                {
+                    return;
+                }
                 NodeIsCompleted = true;
                 //Terminate addInputSpectra
-                inputSpectrumQueue.CompleteAdding();
+                inputSpectrumQueue?.CompleteAdding();
                 tokenSource.Cancel();
                 log.Error(ex.Message);
                 log.Debug(ex.StackTrace);
@@ -1312,7 +1318,9 @@ namespace MSAna.ProteomeDiscoverer
             log.Temp("Writing protein hits ...");
             foreach (PD.SpectrumLibrary spectrumLibrary in SpectralLibraries.Values)
             {
-                CommitProteins(libraryScanDict, allPeptideSpectrumMatches, spectrumLibrary, FastaDatabases, isDecoySearch);
+                // Only the matches to this library's spectra are looked up in it.
+                Dictionary<int, long> libraryMatches = libraryScanDict.Where(x => libraryFileDict[x.Key] == spectrumLibrary.LibraryName).ToDictionary(x => x.Key, x => x.Value);
+                CommitProteins(libraryMatches, allPeptideSpectrumMatches, spectrumLibrary, FastaDatabases, isDecoySearch);
             }
 
             // Write identified spectra for visalisation 
@@ -1507,17 +1515,17 @@ namespace MSAna.ProteomeDiscoverer
 
                             log.Info($"Constructing new decoy spectrum library using {DecoyMethod.Value} algorithm");
                             decoyLibaryGenerator.CreateDecoyLibrarySql(targetDatabaseAccessor, decoyDatabaseAccessor, tokenSource.Token);
-
-                            targetDatabaseAccessor.CreateIndex();
-                            if (DecoySearch.Value || ForceDecoySearch.Value)
-                            {
-                                decoyDatabaseAccessor.CreateIndex();
-                            }
-
-                            // The flag is only cleared after both indexes exist; until then a
-                            // crash counts the cache as incomplete.
-                            WritingLibraries = false;
                         }
+
+                        targetDatabaseAccessor.CreateIndex();
+                        if (DecoySearch.Value || ForceDecoySearch.Value)
+                        {
+                            decoyDatabaseAccessor.CreateIndex();
+                        }
+
+                        // The flag is only cleared after the indexes exist; until then a crash
+                        // counts the cache as incomplete.
+                        WritingLibraries = false;
                     }
                     else
                     {
@@ -1685,7 +1693,7 @@ namespace MSAna.ProteomeDiscoverer
                             position = 0;
                         }
                     }
-                    else if (nmod.Position == MSAna.Utils.Modification.ModPosition.NTerm && mod.Position == peptideSequence.Length)
+                    else if (nmod.Position == MSAna.Utils.Modification.ModPosition.CTerm && mod.Position == peptideSequence.Length)
                     {
                         if (nmod.Sites.Contains(MSAna.Utils.Modification.ModSite.ANY) || nmod.Sites.Contains((MSAna.Utils.Modification.ModSite)Enum.Parse(typeof(MSAna.Utils.Modification.ModSite), spectrum.Peptide[spectrum.Peptide.Length - 2].ToString())))
                         {

@@ -217,11 +217,10 @@ namespace MSAna.ProteomeDiscoverer
                     // size rather than the size of the library.
                     ReadDiscovererPeptidesProteinsAndModificationsIds(range, eds, out peptidesAndProteins, out peptidesAndModifications);
 
-                    // Each match is filtered on its first consolidated spectrum only, which
-                    // becomes 0 when there is none. Survivors are split into packages of 500 for
-                    // the parallel loop.
+                    // A match is kept when any of its consolidated spectra was requested.
+                    // Survivors are split into packages of 500 for the parallel loop.
                     var peptidePackages = eds.CreateEntityItemReader().ReadAllFlat<SpectralLibraryPeptideMatch, ConsolidatedSpectrumInfo>(null, null, null, range)
-                                                    .Where(a => referenceSpectrumIDtoID.ContainsKey(a.Item2.FirstOrDefault().ReferenceSpectrumID))
+                                                    .Where(a => a.Item2.Any(c => referenceSpectrumIDtoID.ContainsKey(c.ReferenceSpectrumID)))
                                                     .ToList()
                                                     .Partition(500)
                                                     .Select(i => i.ToList())
@@ -241,10 +240,11 @@ namespace MSAna.ProteomeDiscoverer
                             {
                                 try
                                 {
-                                    // Throws KeyNotFoundException when a later consolidated
-                                    // spectrum of the same match is not in the map. Any exception
-                                    // is rethrown carrying only its message.
-                                    long spectrumID = referenceSpectrumIDtoID[(long)consolidatedSpectrum.ReferenceSpectrumID];
+                                    // Consolidated spectra of the match that were not requested are
+                                    // skipped. Any exception is rethrown carrying only its message.
+                                    long spectrumID;
+                                    if (!referenceSpectrumIDtoID.TryGetValue((long)consolidatedSpectrum.ReferenceSpectrumID, out spectrumID))
+                                        continue;
                                     int precursorCharge = peptide.Charge;
                                     double precursorNeutralMass = ChemicalUtils.ConvertChargedMass(peptide.TheoreticalMass, 1, precursorCharge, true);
                                     int missedCleavges = peptide.MissedCleavages;
@@ -278,6 +278,11 @@ namespace MSAna.ProteomeDiscoverer
                                     // The count is shared by parallel workers, so it is
                                     // incremented atomically.
                                     Interlocked.Increment(ref countSpectra);
+                                }
+                                catch (InvalidOperationException) when (collector.IsAddingCompleted)
+                                {
+                                    // Completed between the check and the Add: stop quietly.
+                                    return;
                                 }
                                 catch (Exception ex)
                                 {

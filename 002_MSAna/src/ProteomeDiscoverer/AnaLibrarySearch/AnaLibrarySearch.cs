@@ -848,18 +848,17 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
         int maxNumberSpectra;
 
         bool debugMode;
-        // These settings are static, so every instance in the process shares them, and the last
-        // OnNodeInitialized call wins.
-        static Tolerance precursorMassTolerance;
-        static Tolerance fragmentMassTolerance;
-        static bool removePrecursorIons;
-        static string usedPercantageCores;
-        static int shiftNumber;
-        static bool peakShadowing;
-        static Tolerance shadowWindow;
-        static bool performOpenSearch;
-        static bool limitOpenSearch;
-        static double openSimilarityTolerance;
+        // These settings belong to this instance, so each node searches with its own.
+        Tolerance precursorMassTolerance;
+        Tolerance fragmentMassTolerance;
+        bool removePrecursorIons;
+        string usedPercantageCores;
+        int shiftNumber;
+        bool peakShadowing;
+        Tolerance shadowWindow;
+        bool performOpenSearch;
+        bool limitOpenSearch;
+        double openSimilarityTolerance;
 
         IEnumerable<SpectrumLibrary> SpectrumLibraries = null;
         IEnumerable<FastaFile> FastaDatabases = null;
@@ -1091,7 +1090,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
             List<Modification> staticUserModsT = ParseStaticModifications();
 
             // With limited open search and no user modifications there is nothing to search for,
-            // so open search is switched off. This writes the static field, so the change holds
+            // so open search is switched off. This writes the node's field, so the change holds
             // for every later batch.
             if (performOpenSearch && limitOpenSearch && userModsV.Count < 1 && staticUserModsT.Count < 1)
                 performOpenSearch = false;
@@ -1192,18 +1191,19 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                 catch (Exception e)
                 {
                     SendAndLogErrorMessage(e.Message, true);
+                    throw;
                 }
                 this.StopWatchTotalSearchTime.Stop();
                 this.stackedInputSpectra.Clear();
             }
 
-            // Connections are closed after the last search. The decoy accessor exists only when
-            // decoy search was enabled in OpenLibraries.
-            targetDatabaseAccessor.CloseConnection();
+            // Connections are closed after the last search. The accessors exist only when spectra
+            // were sent, and the decoy one only when decoy search was enabled in OpenLibraries.
+            targetDatabaseAccessor?.CloseConnection();
 
             if (DecoySearch.Value || ForceDecoySearch.Value)
             {
-                decoyDatabaseAccessor.CloseConnection();
+                decoyDatabaseAccessor?.CloseConnection();
             }
 
         }
@@ -1369,10 +1369,9 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                         lock (this.sync)
                         {
                             currentNRFasta.AddAll(protById);
-                            // Each peptide is mapped to its index within the Result, and that
-                            // index is what RetrieveProteinIdsForIdentifiedSpectra is queried
-                            // with.
-                            newPeptidesToSpectra.Add(psm.PeptideID, i);
+                            // Each peptide is mapped to its library spectrum, and that ID is
+                            // what RetrieveProteinIdsForIdentifiedSpectra is queried with.
+                            newPeptidesToSpectra.Add(psm.PeptideID, libScan);
                         }
                     }
 
