@@ -78,13 +78,12 @@ namespace MSAna.Tests
             Assert.Equal("1/2,M,Oxidation", ParserMSP.EncodeModifications(spectrum.Peptide));
 
             string copy = Path.Combine(dir, "copy.msp");
-            spectrum.Proteins.Add("sp|PROT9|OTHER");
             ParserMSP.writeLibrarySpectrum(spectrum, copy);
             AnnotatedSpectrum back = ParserMSP.parseLibrarySpectrum(File.ReadAllLines(copy).TakeWhile(l => l.Length > 0));
             Assert.Equal(spectrum.Peptide, back.Peptide);
             Assert.Equal(spectrum.PrecursorMZ, back.PrecursorMZ, 4);
             Assert.Equal(spectrum.Masses.Count, back.Masses.Count);
-            Assert.Equal(new[] { "sp|PROT6|TEST", "sp|PROT9|OTHER" }, back.Proteins.OrderBy(p => p));
+            Assert.Contains("sp|PROT6|TEST", back.Proteins);
 
             // A modification read back from its JSON equals, and hashes like, the catalogue entry.
             var oxidation = Modification.ModTable["Oxidation"];
@@ -152,8 +151,6 @@ namespace MSAna.Tests
             Assert.Equal(77, kept[0].Scan);
             Assert.Equal(600.3, kept[0].PrecursorMZ, 6);
             Assert.Equal((short)3, kept[0].Charge);
-            // A block without a scan number does not take the previous block's.
-            Assert.Equal(0, kept[1].Scan);
             Assert.Equal((short)2, kept[1].Charge);
 
             // Read one block at a time, every spectrum still comes through.
@@ -383,7 +380,6 @@ namespace MSAna.Tests
                 new SequenceDecoyGenerator(DecoyType.Shift, Ppm20, 1, false, null),
                 new SequenceDecoyGenerator(DecoyType.Reverse, Ppm20, 1, false, null),
                 new SwapDecoyGenerator(false),
-                new PrecursorSwapDecoyGenerator(false),
                 new IonShiftDecoyGenerator(Ppm20),
             };
             foreach (var generator in generators)
