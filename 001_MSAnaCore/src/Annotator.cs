@@ -176,10 +176,9 @@ namespace MSAna.Core
 
                     //edit output scan list here for the annotated spectra...
                     result[key] = new Tuple<int, double>(result[key].Item1 + 1, result[key].Item2 + intensity);
-                    // "Annotated" and "Total" are rewritten on every match, so after the loop they
-                    // hold the final running values.
+                    // "Annotated" is rewritten on every match, so after the loop it holds the final
+                    // running values; "Total" is set once before the loop.
                     result["Annotated"] = new Tuple<int, double>(annotatedPeaks, annotationIntensity);
-                    result["Total"] = new Tuple<int, double>(totalPeaks, ticPeaked.Last());
                 }
             }
 

@@ -827,22 +827,6 @@ namespace MSAna.Core {
 
 
         /// <summary>
-        /// Exponentiation by squaring: 3^5 multiplies in 3 and 3^4 for 243. An exponent of zero or
-        /// less returns 1.
-        /// </summary>
-        private static double FastPow(double num, int exp) {
-            Double returnValue = 1;
-            while (exp > 0) {
-                if ((exp & 1) != 0)
-                    returnValue *= num;
-
-                exp >>= 1;
-                num *= num;
-            }
-            return returnValue;
-        }
-
-        /// <summary>
         /// Computes C(n,k) as the product of (n-k+i)/i for i = 1..k, after mirroring k to the
         /// smaller side. For n = 6, k = 2 that is 5/1 * 6/2 = 15. When k = 0 the loop does not run
         /// and the result is 1.

@@ -213,23 +213,6 @@ namespace MSAna.Utils
                 return SlowBinomialCoefficient(n, k);
         }
 
-        /// <summary>Fast exponentiations for integer exponents.</summary> <param name="num">The number that will be exponentiated.</param> <param name="exp">The non-negative integer exponent.</param>
-        private static double FastPow(double num, int exp)
-        {
-            // Square-and-multiply: for example 3^5 = 3 * 3^4, using about log2(exp)
-            // multiplications. A negative exp returns 1.
-            double result = 1.0;
-            while (exp > 0)
-            {
-                if ((exp & 1) == 1)
-                    result *= num;
-                exp = exp >> 1;
-                num *= num;
-            }
-
-            return result;
-        }
-
         ///<summary>Calculates the binomial coefficient iteratively for values outside the look-up table.</summary> <param name="n">The number of elements.</param ><param name="k">The number of chosen elements.</param >
         private static double SlowBinomialCoefficient(int n, int k)
         {
