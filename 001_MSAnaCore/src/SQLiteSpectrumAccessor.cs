@@ -16,7 +16,7 @@ namespace MSAna.Core
     public class SQLiteSpectrumAccessor
     {
         /// <summary>
-        /// One connection is shared by every method, including the parallel writes and reads below.
+        /// One connection is shared by every method; the parallel writes below take it under a lock.
         /// </summary>
         private SQLiteConnection _connection;
         private string _databaseFile;
