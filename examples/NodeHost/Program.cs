@@ -26,10 +26,23 @@ node.SpectralLibraries.Values = new[] { new SpectrumLibrary { ID = 1, LibraryNam
 node.DecoySearch.Value = true;
 node.OnNodeInitialized();
 node.SendSpectra(MassSpectrumCollection.ReadMgf(args[1]));
-node.AllSpectraSent();
+Exception failure = null;
+try
+{
+    node.AllSpectraSent();
+}
+catch (Exception e)
+{
+    failure = e;
+}
 
 foreach (string message in node.MessageLog)
     Console.WriteLine(message);
+if (failure != null)
+{
+    Console.WriteLine("The node failed: " + failure.Message);
+    return 1;
+}
 
 var psms = node.ProcessingServices.PeptideSpectrumMatchService;
 var columns = node.ProcessingServices.EntityDataStorageService.CustomColumns;
