@@ -67,7 +67,6 @@ namespace MSAna.Tests
             return ChemicalUtils.FormatPeptideSequence(r.Peptides[r.Scores[r.Scores.Keys.Max()][0]]);
         }
 
-        // Job 6
         [Fact]
         public void MspRoundTripKeepsModificationsAndPeaks()
         {
@@ -100,7 +99,6 @@ namespace MSAna.Tests
             Assert.True(decoy.Decoy);
         }
 
-        // Job 7
         [Fact]
         public void MgfReadInFullAndByIdAndWrittenBack()
         {
@@ -175,7 +173,6 @@ namespace MSAna.Tests
             Assert.Throws<FileLoadException>(() => container.AddSpectrumFile(1, other));
         }
 
-        // Job 8
         [Fact]
         public void SpectrumDatabaseIndexesLibraryAndCachesProcessedSpectra()
         {
@@ -269,7 +266,6 @@ namespace MSAna.Tests
             Assert.Throws<IOException>(() => new SQLiteSpectrumAccessor(lib, Path.Combine(dir, "missing", "db")));
         }
 
-        // Job 9
         [Fact]
         public void SearchRanksEachQueryOwnPeptideFirst()
         {
@@ -315,7 +311,6 @@ namespace MSAna.Tests
             Assert.Equal("", output.ToString());
         }
 
-        // Job 10
         [Fact]
         public void DecoyGeneratorsWriteOneDecoyPerTarget()
         {

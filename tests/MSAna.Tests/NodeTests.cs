@@ -51,7 +51,6 @@ namespace MSAna.Tests
             return node.ProcessingServices.EntityDataStorageService.CustomColumns[table][column][psm.PeptideID];
         }
 
-        // Job 1
         [Fact]
         public void SetUpReadsUserSettingsAndHostModifications()
         {
@@ -79,7 +78,6 @@ namespace MSAna.Tests
                 afterInitialized: () => RunNode(n => { }, query, precursorOffset: 0.0015)).ProcessingServices.PeptideSpectrumMatchService.TargetMatches);
         }
 
-        // Job 2
         [Theory]
         [InlineData("Shift Sequence", "_20PPM_SHIFT_S100DA_1")]
         [InlineData("Shuffle Sequence", "_20PPM_SHUFFLE_S100DA_1")]
@@ -97,7 +95,6 @@ namespace MSAna.Tests
             Assert.Equal(8, node.ProcessingServices.PeptideSpectrumMatchService.DecoyMatches.Count);
         }
 
-        // Job 3
         [Fact]
         public void SearchStoresRankedTargetAndDecoyMatchesInBatches()
         {
@@ -127,7 +124,6 @@ namespace MSAna.Tests
             }
         }
 
-        // Job 4
         [Fact]
         public void OpenSearchFindsModifiedPeptideAsSyntheticCandidate()
         {
@@ -147,7 +143,6 @@ namespace MSAna.Tests
             Assert.Equal(3, mod.Position);
         }
 
-        // Job 5
         [Fact]
         public void EngineMessagesAndProgressReachTheHost()
         {

@@ -21,7 +21,6 @@ namespace MSAna.Tests
             return ParserMSP.parseLibrarySpectrum(lines);
         }
 
-        // Job 11
         [Fact]
         public void AnnotatorLabelsBAndYIonsAndBreaksThemDown()
         {
@@ -59,7 +58,6 @@ namespace MSAna.Tests
             Assert.Contains(Annotator.GetPossibleAnnotations(spectrum, MStype.HCD), a => a.Type == Ion.x);
         }
 
-        // Job 12
         [Fact]
         public void ProcessingPicksCullsNormalisesAndBins()
         {
@@ -98,7 +96,6 @@ namespace MSAna.Tests
             Assert.Empty(SpectrumProcessingTools.MatchPeak(query, 500.0, new Tolerance(0, "DA")));
         }
 
-        // Job 13
         [Fact]
         public void StatisticsGiveExpectedProbabilities()
         {
@@ -121,7 +118,6 @@ namespace MSAna.Tests
             Assert.True(StatisticalUtils.CalculateAnaAmandaPValue(trials, dense, 1, new Tolerance(0.5, "DA")) > 0.5);
         }
 
-        // Job 14
         [Fact]
         public void SettingsFingerprintFollowsTheSettings()
         {
@@ -135,7 +131,6 @@ namespace MSAna.Tests
             Assert.Equal(Enum.GetValues(typeof(Ion)).Length, a.AnnotationIons.Length);
         }
 
-        // Job 15
         [Fact]
         public void ChemistryHelpersComputeMassesAndBounds()
         {
