@@ -9,7 +9,7 @@ using MSAna.Utils;
 namespace MSAna.Core {
     public class MSAna {
 
-        private readonly int PeakPickingMaxDepth = 5;
+        private readonly int PeakPickingMinDepth = 5;
         private readonly double PeakPickingWindowSize = 100;
         private readonly SQLiteSpectrumAccessor SpectrumQueryAccessor;
         private readonly SQLiteSpectrumAccessor SpectrumLibraryAccessor;
@@ -21,13 +21,13 @@ namespace MSAna.Core {
         private readonly bool PerformOpenSearch;
         private readonly bool LimitOpenSearch;
         private readonly double OpenSimilarityTolerance;
-        private readonly int PeakPickingMinDepthQuery;
-        private readonly int PeakPickingMinDepthLib;
+        private readonly int PeakPickingMaxDepthQuery;
+        private readonly int PeakPickingMaxDepthLib;
         private readonly bool RemovePrecursorIons;
         private readonly double UsedCores;
         private readonly bool debugMode;
 
-        public MSAna(SQLiteSpectrumAccessor queryAccessor, SQLiteSpectrumAccessor libraryAccessor, Tolerance ms1Tol, Tolerance ms2Tol, int shiftNumber, bool peakShadowing, Tolerance shadowingWindow, bool searchOpen, bool limitMods, double openThreshold, int nrPeakPickingMinDepthQueryPeaks, int nrLibraryPeaks, bool removePrecursor, double percantageCores, bool debug) {
+        public MSAna(SQLiteSpectrumAccessor queryAccessor, SQLiteSpectrumAccessor libraryAccessor, Tolerance ms1Tol, Tolerance ms2Tol, int shiftNumber, bool peakShadowing, Tolerance shadowingWindow, bool searchOpen, bool limitMods, double openThreshold, int nrQueryPeaks, int nrLibraryPeaks, bool removePrecursor, double percantageCores, bool debug) {
             this.SpectrumQueryAccessor = queryAccessor;
             this.SpectrumLibraryAccessor = libraryAccessor;
             this.PrecursorMassTolerance = ms1Tol;
@@ -38,8 +38,8 @@ namespace MSAna.Core {
             this.PerformOpenSearch = searchOpen;
             this.LimitOpenSearch = limitMods;
             this.OpenSimilarityTolerance = openThreshold;
-            this.PeakPickingMinDepthQuery = nrPeakPickingMinDepthQueryPeaks;
-            this.PeakPickingMinDepthLib = nrLibraryPeaks;
+            this.PeakPickingMaxDepthQuery = nrQueryPeaks;
+            this.PeakPickingMaxDepthLib = nrLibraryPeaks;
             this.RemovePrecursorIons = removePrecursor;
             this.UsedCores = percantageCores;
             this.debugMode = debug;
@@ -59,7 +59,7 @@ namespace MSAna.Core {
             // Every key of searchSpaceMap must be present here, or the lookup inside the loop
             // throws.
             IDictionary<long, Spectrum> querySpectrumData = this.SpectrumQueryAccessor.FetchProcessedSpectraByID(querySpectraIDs,
-                FragmentMassTolerance, PeakPickingMinDepthQuery, PeakPickingMaxDepth, PeakPickingWindowSize, RemovePrecursorIons);
+                FragmentMassTolerance, PeakPickingMaxDepthQuery, PeakPickingMinDepth, PeakPickingWindowSize, RemovePrecursorIons);
 
             Dictionary<long, Tuple<double, short>> querySpectraSearchMap = this.SpectrumQueryAccessor.GetPrecursorMappingBasedOnID();
 
@@ -82,7 +82,7 @@ namespace MSAna.Core {
             }
 
             IDictionary<long, Spectrum> librarySpectrumData = this.SpectrumLibraryAccessor.FetchProcessedSpectraByID(librarySpectraCandidates,
-                FragmentMassTolerance, PeakPickingMinDepthLib, PeakPickingMaxDepth, PeakPickingWindowSize, RemovePrecursorIons);
+                FragmentMassTolerance, PeakPickingMaxDepthLib, PeakPickingMinDepth, PeakPickingWindowSize, RemovePrecursorIons);
 
             // then iterate over query spectra and attach library spectrum to use processed target and process decoys on the fly
             int hitCounter = 0;
@@ -181,11 +181,11 @@ namespace MSAna.Core {
 
                                     // The precursor shift is the mass delta divided by charge. A
                                     // delta of 15.995 at charge 2 moves m/z by about 7.998.
-                                    double deltaMass = potentialTarget.PrecursorMZ + mod.DeltaMonoMass / potentialTarget.Charge;
-                                    AnnotatedSpectrum spectrumClone = SequenceDecoyGenerator.ConstructSyntheticSpectrum(potentialTarget, deepCopyPeptide, deltaMass, FragmentMassTolerance, peakShadowing, shadowWindow);
+                                    double shiftedPrecursorMZ = potentialTarget.PrecursorMZ + mod.DeltaMonoMass / potentialTarget.Charge;
+                                    AnnotatedSpectrum spectrumClone = SequenceDecoyGenerator.ConstructSyntheticSpectrum(potentialTarget, deepCopyPeptide, shiftedPrecursorMZ, FragmentMassTolerance, peakShadowing, shadowWindow);
 
                                     //preprocess open mod target spectra with same parameters than for query spectra
-                                    spectrumClone = (AnnotatedSpectrum)SpectrumProcessingTools.preprocessSpectrum(spectrumClone, FragmentMassTolerance, PeakPickingMinDepthLib, PeakPickingMaxDepth, PeakPickingWindowSize, RemovePrecursorIons);
+                                    spectrumClone = (AnnotatedSpectrum)SpectrumProcessingTools.preprocessSpectrum(spectrumClone, FragmentMassTolerance, PeakPickingMaxDepthLib, PeakPickingMinDepth, PeakPickingWindowSize, RemovePrecursorIons);
 
                                     candidateSpectra.Add(spectrumClone);
 
@@ -210,18 +210,14 @@ namespace MSAna.Core {
                     SortedSet<Double> candidateMasses = candidateSpectrum.Masses;
                     Dictionary<Int32, Double> candidatePeaks = candidateSpectrum.Peaks;
 
-                    List<Double> vectorItemsUnion = new List<double>();
-                    List<Double> querySpectrumVector = new List<Double>();
-                    List<Double> candidateSpectrumVector = new List<Double>();
-
-                    List<Double> usedMatchedPeaks = SpectrumProcessingTools.PerformPeakMatching(
+                    List<Double> libraryVector = SpectrumProcessingTools.PerformPeakMatching(
                         querySpectrumMasses, candidateMasses, querySpectrumPeaks, 
-                        candidatePeaks, out candidateSpectrumVector, out vectorItemsUnion, out querySpectrumVector,
+                        candidatePeaks, out List<Double> queryVector, out List<Double> queryVectorMasses, out List<Double> libraryVectorMasses,
                         FragmentMassTolerance, false);
 
                     int matchCount = 0;
-                    for(int i = 0; i < candidateSpectrumVector.Count(); i++) {
-                        if(candidateSpectrumVector[i] > 0 && usedMatchedPeaks[i] > 0) {
+                    for(int i = 0; i < queryVector.Count(); i++) {
+                        if(queryVector[i] > 0 && libraryVector[i] > 0) {
                             matchCount++;
                         }
                     }
@@ -241,24 +237,22 @@ namespace MSAna.Core {
                     
                     // The dot product must be taken here, because GetPairedPeakRanks below sorts
                     // both vectors in place.
-                    saveAddScores[2] = CalculateNormalizedDotProduct(usedMatchedPeaks, candidateSpectrumVector);                    
+                    saveAddScores[2] = CalculateNormalizedDotProduct(libraryVector, queryVector);                    
                     double score = CalculateAnaAmandaScore(querySpectrumMasses, candidateSpectrum.Masses.First().CalculateLowerBound(FragmentMassTolerance), candidateSpectrum.Masses.Last().CalculateUpperBound(FragmentMassTolerance), totalLibraryPeaks, matchCount, out saveAddScores[0]);
                     double saveHyper = saveAddScores[0];
 
-                    Tuple<Int32[], Int32[]> rankedVectors = GetPairedPeakRanks(candidateSpectrumVector, usedMatchedPeaks, out Tuple<Double[], Double[]> rankedVectorsItemsOnly);
+                    Tuple<Int32[], Int32[]> rankedVectors = GetPairedPeakRanks(queryVector, libraryVector, out Tuple<Double[], Double[]> rankedVectorsItemsOnly);
                     double matchedArea = querySpectrumMasses.Last() - querySpectrumMasses.First();
                     // This is the number of tolerance bins across the query m/z span. A span of
                     // 1000 with tolerance 10 gives bins of 0.075 and 13333 bins.
                     int peakToleranceRange = (int)((matchedArea) / (FragmentMassTolerance.Value * 750 / 100000));
                     saveAddScores[1] = CalculateHypergeometric(peakToleranceRange, matchCount, totalQueryPeaks);
-                    double saveLogPeptideHyper = saveAddScores[1];
                     saveAddScores[3] = CalculateKendallTauP(rankedVectors.Item1, rankedVectors.Item2, true);
                     saveAddScores[4] = CalculateKendallTauP(rankedVectors.Item1, rankedVectors.Item2, false);
 
                     kendallTau = saveAddScores[3];
                     saveAddScores[5] = CalculatePeakLottery(rankedVectors.Item1, rankedVectors.Item2, querySpectrumMasses.Count());
                     saveAddScores[6] = CalculatePeakLottery(rankedVectors.Item1, rankedVectors.Item2, candidateMasses.Count());
-                    double lotteryInverse = saveAddScores[6];
                     saveAddScores[7] = querySpectrumMasses.Count;
                     saveAddScores[8] = candidateMasses.Count;
 
@@ -430,7 +424,7 @@ namespace MSAna.Core {
             } else {
                 //approximation assuming both E and P(0) are functions of only N for fixed large N (N >= 30)
                 //first calculate the approximation; this gives a good indication even for small N (N >=8)
-                double VarK = (double)2 * (2.0 * N + 5) / (9 * N * (N - 1));
+                double VarK = 2.0 * (2.0 * N + 5) / (9 * N * (N - 1));
                 // Tau is divided by its null standard deviation, where VarK is 2(2N+5)/(9N(N-1)).
                 // The upper tail of the standard normal gives the p-value.
                 tauDistanceP = 1d - NormalCDF(Ktau / Math.Sqrt(VarK));
@@ -489,10 +483,7 @@ namespace MSAna.Core {
                 return 0;
             }
 
-            double mMassDiff = specA.PrecursorMZ;
-            double mSpectrumMDif = specB.PrecursorMZ;
-
-            double diff = ChemicalUtils.CalculateAbsMassDiffInPPM(mMassDiff, mSpectrumMDif);
+            double diff = ChemicalUtils.CalculateAbsMassDiffInPPM(specA.PrecursorMZ, specB.PrecursorMZ);
 
             return 1 / diff * 1000.0;
 
@@ -540,19 +531,18 @@ namespace MSAna.Core {
         /// </summary>
         private Double CalculatePeakLottery(Int32[] queryRanks, Int32[] libRanks, int totalPeaks) {
 
-            long queryZeros = queryRanks.Count();
-            long libZeros = queryRanks.Intersect(libRanks).Count();
-            long totalZeros = totalPeaks;
+            int draws = queryRanks.Length;
+            int sharedRanks = queryRanks.Intersect(libRanks).Count();
 
-            Double amandaMatches = 0;
-            for (long i = libZeros; i <= queryZeros; i++) {
-              amandaMatches += SlowBinomialCoefficient((int)(totalZeros - queryZeros), (int)(queryZeros - i)) * SlowBinomialCoefficient((int)queryZeros, (int)i) / SlowBinomialCoefficient((int)totalZeros, (int)queryZeros); //in this case this is faster and less memory consumption than table lookup
+            Double pValue = 0;
+            for (int i = sharedRanks; i <= draws; i++) {
+              pValue += SlowBinomialCoefficient(totalPeaks - draws, draws - i) * SlowBinomialCoefficient(draws, i) / SlowBinomialCoefficient(totalPeaks, draws); //in this case this is faster and less memory consumption than table lookup
             }
 
-            if(amandaMatches > 1 || amandaMatches < 0 || Double.IsNaN(amandaMatches)) {
+            if(pValue > 1 || pValue < 0 || Double.IsNaN(pValue)) {
                 return 1.0;
             } else {
-                return amandaMatches;
+                return pValue;
             }
    
         }
@@ -564,24 +554,19 @@ namespace MSAna.Core {
         /// </summary>
         private Double CalculateHypergeometric(int totalSearchPeaks, int correctQueryPeaks, int totalQueryPeaks) {
 
-            long totalN = totalSearchPeaks;
-            long correctPeaksN = correctQueryPeaks;
-            long totalPeaksN = totalQueryPeaks;
-
-
-            Double amandaMatches = 0;
-            for (long i = (correctPeaksN + 1); i <= totalPeaksN; i++) {
+            Double pValue = 0;
+            for (int i = (correctQueryPeaks + 1); i <= totalQueryPeaks; i++) {
                 Double n, n2, n3;
-                n = SlowBinomialCoefficient((int)totalPeaksN, (int)i);
-                n2 = SlowBinomialCoefficient((int)(totalN - totalPeaksN), (int)(totalPeaksN - i));
-                n3 = SlowBinomialCoefficient((int)(totalN), (int)totalPeaksN);
-                amandaMatches += (n * n2) / n3; 
+                n = SlowBinomialCoefficient(totalQueryPeaks, i);
+                n2 = SlowBinomialCoefficient(totalSearchPeaks - totalQueryPeaks, totalQueryPeaks - i);
+                n3 = SlowBinomialCoefficient(totalSearchPeaks, totalQueryPeaks);
+                pValue += (n * n2) / n3; 
 
             }
-            if (amandaMatches > 1 || amandaMatches < 0 || Double.IsNaN(amandaMatches)) {
+            if (pValue > 1 || pValue < 0 || Double.IsNaN(pValue)) {
                 return 1.0;
             } else {
-                return amandaMatches;
+                return pValue;
             }
 
         }
@@ -642,11 +627,9 @@ namespace MSAna.Core {
             }
             
 
-            double p = -1;
-
             double coveredMassArea = CalculateCoveredMassArea(lowerBoundMZ, upperBoundMZ, queryMasses);
             double totalPartition = (upperBoundMZ - lowerBoundMZ);
-            p = (coveredMassArea / totalPartition);
+            double p = (coveredMassArea / totalPartition);
 
             int n = totalIons;
             double q = 1 - p;
