@@ -87,7 +87,6 @@ namespace MSAna.Core
 
                             readSpectrum = true;
                             scanNr = 0;
-                            spectrum = new AnnotatedSpectrum();
                             peaks = new Dictionary<int, double>();
 
                             spectrum = new AnnotatedSpectrum
@@ -486,7 +485,7 @@ namespace MSAna.Core
         {
             var deltas = new List<double>();
 
-            string res = text[0].ToString() ?? "";
+            string res = text[0].ToString();
             for (int i = 1; i < text.Length; i++)
             {
                 if (text[i] == '+' || text[i] == '-')

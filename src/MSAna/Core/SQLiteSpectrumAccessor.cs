@@ -141,11 +141,9 @@ namespace MSAna.Core
             if (openSearch)
             {
                 var modifications = AvailableModifications.GetAllModifications(onlyAllowed);
-                foreach (var mKey in modifications.Keys)
+                foreach (var mass in modifications.Keys)
                 {
-                    var mass = mKey;
-                    var modList = modifications[mKey];
-                    foreach (var mod in modList)
+                    foreach (var mod in modifications[mass])
                     {
                         foreach (var item in records)
                         {
@@ -476,8 +474,7 @@ namespace MSAna.Core
                 WriteSpectrumData(processedSpectra);
                 foreach (var item in processedSpectra)
                 {
-                    // A processed spectrum is stored under its base Spectrum type.
-                    resultSpectra.Add(item.Item1, (Spectrum)item.Item2);
+                    resultSpectra.Add(item.Item1, item.Item2);
                 }
             }
             return resultSpectra;
@@ -547,7 +544,7 @@ namespace MSAna.Core
                 try { Task.WaitAll(collectorTasks.ToArray()); } catch (AggregateException) { }
                 try { Task.WaitAll(readerTasks.ToArray()); } catch (AggregateException) { }
                 try { Task.WaitAll(processTasks.ToArray()); } catch (AggregateException) { }
-                throw new Exception(String.Format("Encountered an error while creating decoy spectra."), e);
+                throw new Exception("Encountered an error while creating decoy spectra.", e);
             }
             finally
             {

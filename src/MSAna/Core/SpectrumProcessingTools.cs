@@ -14,14 +14,13 @@ namespace MSAna.Core
 
         public static Spectrum preprocessSpectrum(Spectrum spectrum, Tolerance FragmentMassTolerance, int PickingDepthMax, int PickingDepthMin, double WindowSize, bool RemovePrecursorIons)
         {
-            List<double> dummy = new List<double>();
             if (RemovePrecursorIons)
             {
                 spectrum.Masses = GetCulledMasses(spectrum.Masses, spectrum.PrecursorMZ, spectrum.Charge, FragmentMassTolerance);
             }
             // Only the deepest picking level is kept, so with min and max depth equal this yields
             // the single set of masses picked at that depth per window.
-            spectrum.Masses = GetPickedMasses(spectrum.Masses, spectrum.Peaks, out dummy, PickingDepthMax, PickingDepthMin, WindowSize).Last();
+            spectrum.Masses = GetPickedMasses(spectrum.Masses, spectrum.Peaks, out _, PickingDepthMax, PickingDepthMin, WindowSize).Last();
             spectrum.Peaks = GetNormalizedPeaks(spectrum.Peaks, spectrum.Masses);
             spectrum.View = PerformPeakBinning(spectrum);
             return spectrum;
@@ -140,12 +139,12 @@ namespace MSAna.Core
             Dictionary<int, double> normalisedPeaks = new Dictionary<int, double>();
             // Scales so the strongest peak in the whole dictionary becomes 1000; with a maximum of
             // 250, a peak of 50 becomes 200. Only masses still in the set are carried over.
-            double max = 1000 / peaks.Values.Max();
+            double scale = 1000 / peaks.Values.Max();
             int currentIndex;
             foreach (var mass in masses)
             {
                 currentIndex = ChemicalUtils.CalculateIndex(mass);
-                normalisedPeaks.Add(currentIndex, peaks[currentIndex] * max);
+                normalisedPeaks.Add(currentIndex, peaks[currentIndex] * scale);
             }
             return normalisedPeaks;
         }
@@ -156,8 +155,6 @@ namespace MSAna.Core
 
             SortedSet<double> newMasses = new SortedSet<double>(masses);
 
-            int precursorCharge = charge;
-
             int reach = 3;
             HashSet<double> lowmassions = new HashSet<double>();
             foreach (var item in ChemicalUtils.LowMassIons)
@@ -167,11 +164,11 @@ namespace MSAna.Core
 
             // Covers the monoisotopic precursor and three isotope peaks spaced C13 / charge apart;
             // at charge 2 the spacing is half the C13 mass. The neutral losses scale the same way.
-            double h2o = H2O / precursorCharge;
-            double nh3 = NH3 / precursorCharge;
+            double h2o = H2O / charge;
+            double nh3 = NH3 / charge;
             for (int i = 0; i < reach + 1; i++)
             {
-                double targ = monoisotopicPrecursorMZ + i * C13 / precursorCharge;
+                double targ = monoisotopicPrecursorMZ + i * C13 / charge;
                 remove.UnionWith(MatchPeak(masses, targ, tol));
                 // Each isotope is also checked for losses of up to two water and two ammonia.
                 remove.UnionWith(MatchPeak(masses, targ - h2o, tol));
@@ -289,9 +286,8 @@ namespace MSAna.Core
         public static string GetCleanedPeakString(Spectrum spectrum)
         {
             StringBuilder sb = new StringBuilder();
-            List<double> reachable;
             // Picks the ten strongest peaks per 100 m/z window for output.
-            foreach (var item in GetPickedMasses(spectrum.Masses, spectrum.Peaks, out reachable, 10, 1, 100d).Last())
+            foreach (var item in GetPickedMasses(spectrum.Masses, spectrum.Peaks, out _, 10, 1, 100d).Last())
             {
                 sb.Append(String.Format("{0:0.0000}", item) + "\t");
                 sb.Append(String.Format("{0:0.00}", spectrum.Peaks[ChemicalUtils.CalculateIndex(item)]) + "\n");

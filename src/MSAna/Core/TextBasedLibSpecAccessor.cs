@@ -128,21 +128,20 @@ namespace MSAna.Core
                             precursorCharge = 0;
 
                             // "Name: PEPTIDE/2" gives sequence "PEPTIDE" and charge 2.
-                            string[] nameL = line.Substring(5).Trim().Split('/');
-                            sequence = nameL[0];
+                            string[] nameParts = line.Substring(5).Trim().Split('/');
+                            sequence = nameParts[0];
                             // If the charge text is missing or not a valid short, TryParse leaves
                             // the charge at 0.
-                            short.TryParse(nameL.Length > 1 ? nameL[1] : "", out precursorCharge);
+                            short.TryParse(nameParts.Length > 1 ? nameParts[1] : "", out precursorCharge);
                         }
                         else if (line.StartsWith("Comment:"))
                         {
                             // Captures the value after "Parent=", for example "Parent=500.25"
                             // gives 500.25.
-                            string comPatternPRTC = @"Parent=\s*(\w+\.*\w+)";
-                            Match comMatcher = Regex.Match(line, comPatternPRTC);
-                            if (comMatcher.Success)
+                            Match parentMatch = Regex.Match(line, @"Parent=\s*(\w+\.*\w+)");
+                            if (parentMatch.Success)
                             {
-                                precursorMZ = double.Parse(comMatcher.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
+                                precursorMZ = double.Parse(parentMatch.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
                             }
                         }
 

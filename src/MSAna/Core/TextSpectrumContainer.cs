@@ -152,9 +152,9 @@ namespace MSAna.Core
                         {
                             break;
                         }
-                        List<AnnotatedSpectrum> peaks = currParser.ParseSpectra(BATCH_SIZE, out int lastRead);
+                        List<AnnotatedSpectrum> spectra = currParser.ParseSpectra(BATCH_SIZE, out int lastRead);
+                        foreach (AnnotatedSpectrum spec in spectra)
 
-                        foreach (AnnotatedSpectrum spec in peaks)
                         {
                             // Add waits while a bounded collector is full. Cancellation, or the
                             // collector being completed meanwhile, ends the stream silently.
