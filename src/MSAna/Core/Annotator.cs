@@ -443,25 +443,25 @@ namespace MSAna.Core
                 {
                     if (aa.Code == 'R')
                     {
-                        Tuple<string, double> nFag = new Tuple<string, double>("C5H9N3+H+ sidechain from Arginine", C * 5 + H * 9 + N * 3 + p);
+                        Tuple<string, double> sideChain = new Tuple<string, double>("C5H9N3+H+ sidechain from Arginine", C * 5 + H * 9 + N * 3 + p);
 
-                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { nFag }), nch, c13));
+                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { sideChain }), nch, c13));
                     }
                     else if (aa.Code == 'K')
                     {
-                        Tuple<string, double> nFag = new Tuple<string, double>("C5H9N+H+ sidechain from Lysine", C * 5 + H * 9 + N + p);
+                        Tuple<string, double> sideChain = new Tuple<string, double>("C5H9N+H+ sidechain from Lysine", C * 5 + H * 9 + N + p);
 
-                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { nFag }), nch, c13));
+                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { sideChain }), nch, c13));
                     }
                     else if (aa.Code == 'W')
                     {
-                        Tuple<string, double> nFag = new Tuple<string, double>("C9H7N+H+ sidechain from Tryptophan", H * 7 + C * 9 + N + p);
+                        Tuple<string, double> sideChain = new Tuple<string, double>("C9H7N+H+ sidechain from Tryptophan", H * 7 + C * 9 + N + p);
 
-                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { nFag }), nch, c13));
+                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { sideChain }), nch, c13));
 
-                        nFag = new Tuple<string, double>("C9H9N+H+ sidechain from Tryptophan", H * 9 + C * 9 + N + p);
+                        sideChain = new Tuple<string, double>("C9H9N+H+ sidechain from Tryptophan", H * 9 + C * 9 + N + p);
 
-                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { nFag }), nch, c13));
+                        result.UnionWith(Annotator.GetFannedIons(new PeakAnnotation(Ion.other, i, i, 1, 0, new Tuple<string, double>[] { sideChain }), nch, c13));
                     }
                 }
             }

@@ -168,7 +168,7 @@ namespace MSAna.Core
                 try { Task.WaitAll(processTasks.ToArray()); } catch (AggregateException) { }
                 try { Task.WaitAll(outputTasks.ToArray()); } catch (AggregateException) { }
                 
-                throw new Exception(String.Format("Encountered an error while creating decoy spectra."), ex);
+                throw new Exception("Encountered an error while creating decoy spectra.", ex);
             }
             finally
             {

@@ -68,17 +68,17 @@ namespace MSAna.Core
         /// </summary>
         public override int GetHashCode()
         {
-            int cde = 0;
-            cde += Type.GetHashCode();
-            cde += FragmentEnd.GetHashCode();
-            cde += FragmentStart.GetHashCode();
-            cde += Charge.GetHashCode();
-            cde += C13.GetHashCode();
+            int hash = 0;
+            hash += Type.GetHashCode();
+            hash += FragmentEnd.GetHashCode();
+            hash += FragmentStart.GetHashCode();
+            hash += Charge.GetHashCode();
+            hash += C13.GetHashCode();
             foreach (var l in NeutralLosses)
             {
-                cde += l.GetHashCode();
+                hash += l.GetHashCode();
             }
-            return cde;
+            return hash;
         }
 
         public override bool Equals(object obj)

@@ -148,11 +148,11 @@ namespace MSAna.Core
                 // 20000 IDs, which is 10000 pairs, and once more for the final partial batch.
                 int size = decoyMap.Count * 2;
                 int progressCount = 0;
-                Dictionary<long, long> doubleMap = new Dictionary<long, long>(batchSize);
+                Dictionary<long, long> batchPairMap = new Dictionary<long, long>(batchSize);
                 HashSet<long> idSet = new HashSet<long>();
                 foreach (KeyValuePair<long, long> pair in decoyMap)
                 {
-                    doubleMap.Add(pair.Key, pair.Value);
+                    batchPairMap.Add(pair.Key, pair.Value);
                     idSet.Add(pair.Key);
                     idSet.Add(pair.Value);
                     progressCount++;
@@ -162,11 +162,11 @@ namespace MSAna.Core
                         // Spectra for a whole batch are fetched in one call and queued as pairs,
                         // so memory stays bounded by the batch size.
                         IDictionary<long, Spectrum> batchIDToSpectrumMap = libraryDataAccess.FetchSpectraByID(idSet);
-                        foreach (KeyValuePair<long, long> batchPair in doubleMap)
+                        foreach (KeyValuePair<long, long> batchPair in batchPairMap)
                         {
                             InputQueueLib.Add(new Tuple<AnnotatedSpectrum, AnnotatedSpectrum>((AnnotatedSpectrum)batchIDToSpectrumMap[batchPair.Key], (AnnotatedSpectrum)batchIDToSpectrumMap[batchPair.Value]));
                         }
-                        doubleMap = new Dictionary<long, long>(batchSize);
+                        batchPairMap = new Dictionary<long, long>(batchSize);
                         idSet = new HashSet<long>();
                     }
                 }

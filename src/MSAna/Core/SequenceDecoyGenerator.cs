@@ -366,16 +366,16 @@ namespace MSAna.Core
                 if (shiftMass <= 1)
                     continue;
 
-                int sindex = ChemicalUtils.CalculateIndex(shiftMass);
-                double curY = 0;
-                if (decoySpectrum.Peaks.TryGetValue(sindex, out curY))
+                int shiftedIndex = ChemicalUtils.CalculateIndex(shiftMass);
+                double currentIntensity = 0;
+                if (decoySpectrum.Peaks.TryGetValue(shiftedIndex, out currentIntensity))
                 {
-                    decoySpectrum.Peaks[sindex] = curY + spectrum.Peaks[pair.Key];
+                    decoySpectrum.Peaks[shiftedIndex] = currentIntensity + spectrum.Peaks[pair.Key];
                 }
                 else
                 {
                     decoySpectrum.Masses.Add(shiftMass);
-                    decoySpectrum.Peaks.Add(sindex, spectrum.Peaks[pair.Key]);
+                    decoySpectrum.Peaks.Add(shiftedIndex, spectrum.Peaks[pair.Key]);
                 }
             }
             if (peakShadowing)
@@ -385,11 +385,10 @@ namespace MSAna.Core
                 // no nearby match keep their mass.
                 IEnumerable<int> remainingPeaks = spectrum.Peaks.Keys.Except(annotations.Keys);
                 SortedSet<Double> matchedMasses = new SortedSet<double>(matchMassDelta.Keys);
-                Tolerance window = shadowWindow;
-                foreach (int unmatchedMass in remainingPeaks)
+                foreach (int unmatchedIndex in remainingPeaks)
                 {
-                    double mass = ChemicalUtils.CalculateMass(unmatchedMass);
-                    List<Double> matches = SpectrumProcessingTools.MatchPeak(matchedMasses, mass, window);
+                    double mass = ChemicalUtils.CalculateMass(unmatchedIndex);
+                    List<Double> matches = SpectrumProcessingTools.MatchPeak(matchedMasses, mass, shadowWindow);
                     double addedMass = 0;
                     if (matches.Count > 0)
                     {
@@ -398,16 +397,16 @@ namespace MSAna.Core
                     double shiftMass = mass + addedMass;
                     if (shiftMass <= 1)
                         continue;
-                    int sindex = ChemicalUtils.CalculateIndex(shiftMass);
-                    double curY = 0;
-                    if (decoySpectrum.Peaks.TryGetValue(sindex, out curY))
+                    int shiftedIndex = ChemicalUtils.CalculateIndex(shiftMass);
+                    double currentIntensity = 0;
+                    if (decoySpectrum.Peaks.TryGetValue(shiftedIndex, out currentIntensity))
                     {
-                        decoySpectrum.Peaks[sindex] = curY + spectrum.Peaks[unmatchedMass];
+                        decoySpectrum.Peaks[shiftedIndex] = currentIntensity + spectrum.Peaks[unmatchedIndex];
                     }
                     else
                     {
                         decoySpectrum.Masses.Add(shiftMass);
-                        decoySpectrum.Peaks.Add(sindex, spectrum.Peaks[unmatchedMass]);
+                        decoySpectrum.Peaks.Add(shiftedIndex, spectrum.Peaks[unmatchedIndex]);
                     }
                 }
             }
@@ -415,17 +414,17 @@ namespace MSAna.Core
             {
                 // Without shadowing, unmatched peaks keep their original index and intensity, and
                 // are added to any moved peak already at that index.
-                foreach (int unmatchedMass in spectrum.Peaks.Keys.Except(annotations.Keys))
+                foreach (int unmatchedIndex in spectrum.Peaks.Keys.Except(annotations.Keys))
                 {
-                    double curY = 0;
-                    if (decoySpectrum.Peaks.TryGetValue(unmatchedMass, out curY))
+                    double currentIntensity = 0;
+                    if (decoySpectrum.Peaks.TryGetValue(unmatchedIndex, out currentIntensity))
                     {
-                        decoySpectrum.Peaks[unmatchedMass] = curY + spectrum.Peaks[unmatchedMass];
+                        decoySpectrum.Peaks[unmatchedIndex] = currentIntensity + spectrum.Peaks[unmatchedIndex];
                     }
                     else
                     {
-                        decoySpectrum.Masses.Add(ChemicalUtils.CalculateMass(unmatchedMass));
-                        decoySpectrum.Peaks.Add(unmatchedMass, spectrum.Peaks[unmatchedMass]);
+                        decoySpectrum.Masses.Add(ChemicalUtils.CalculateMass(unmatchedIndex));
+                        decoySpectrum.Peaks.Add(unmatchedIndex, spectrum.Peaks[unmatchedIndex]);
                     }
                 }
             }

@@ -145,11 +145,11 @@ namespace MSAna.Core
                     cur++;
                     if (cur % pairSize == 0 || cur == totalSize)
                     {
-                        IDictionary<long, Spectrum> subsetDictonary = libraryDataAccess.FetchSpectraByID(queryIDSet);
+                        IDictionary<long, Spectrum> subsetDictionary = libraryDataAccess.FetchSpectraByID(queryIDSet);
                         foreach (KeyValuePair<long, long> pair in currentPairMap)
                         {
-                            AnnotatedSpectrum spectrum = (AnnotatedSpectrum)subsetDictonary[pair.Key];
-                            AnnotatedSpectrum partner = (AnnotatedSpectrum)subsetDictonary[pair.Value];
+                            AnnotatedSpectrum spectrum = (AnnotatedSpectrum)subsetDictionary[pair.Key];
+                            AnnotatedSpectrum partner = (AnnotatedSpectrum)subsetDictionary[pair.Value];
                             Tuple<AnnotatedSpectrum, AnnotatedSpectrum> tuple = new Tuple<AnnotatedSpectrum, AnnotatedSpectrum>(spectrum, partner);
                             InputQueueLib.Add(tuple);
                         }
@@ -252,9 +252,9 @@ namespace MSAna.Core
                     // Shifted masses of zero or less are skipped, as they have no valid index.
                     if (shiftMass <= 0)
                         continue;
-                    int six = ChemicalUtils.CalculateIndex(shiftMass);
-                    int partner = ChemicalUtils.CalculateIndex(mass);
-                    decoySpectrum.Peaks.Add(six, partnerSpec.Peaks[partner]);
+                    int shiftedIndex = ChemicalUtils.CalculateIndex(shiftMass);
+                    int partnerIndex = ChemicalUtils.CalculateIndex(mass);
+                    decoySpectrum.Peaks.Add(shiftedIndex, partnerSpec.Peaks[partnerIndex]);
                     decoySpectrum.Masses.Add(shiftMass);
                 }
             }
