@@ -93,10 +93,6 @@ namespace MSAna.Utils
                             continue;
                         }
 
-                        // The result is discarded, so the segment keeps any surrounding
-                        // whitespace.
-                        segment.Trim();
-
                         if (segment.StartsWith("Parent="))
                         {
                             double precursormz = 0;
@@ -313,10 +309,10 @@ namespace MSAna.Utils
                     // An unparsable position silently becomes 0, which is then treated as
                     // N-terminal.
                     int.TryParse(infos[0], out position);
-                    string unimod = infos[2];
+                    string modName = infos[2];
                     
                     int unimodID = 0;
-                    if (unimodIDfromMSP.TryGetValue(unimod, out unimodID))
+                    if (unimodIDfromMSP.TryGetValue(modName, out unimodID))
                     {
                         // Uses the full list, not only allowed modifications; entries that fit no
                         // position rule are dropped without error.
@@ -346,7 +342,7 @@ namespace MSAna.Utils
                     }
                     else
                     {
-                        throw new Exception(string.Format("Unknown modification identifier {0}.", unimod));
+                        throw new Exception(string.Format("Unknown modification identifier {0}.", modName));
                     }
                 }
             }
@@ -383,12 +379,12 @@ namespace MSAna.Utils
 
                     foreach (Modification modification in sequence[i].Modifications)
                     {
-                        string unimod = "";
+                        string modName = "";
                         foreach (KeyValuePair<string,int> kvp in unimodIDfromMSP)
                         {
                             if (kvp.Value == modification.Unimod)
                             {
-                                unimod = kvp.Key;
+                                modName = kvp.Key;
                             }
                         }
 
@@ -401,7 +397,7 @@ namespace MSAna.Utils
                         builder.Append(",");
                         // A Unimod ID missing from the name table writes an empty name, which
                         // DecodeModifications then rejects.
-                        builder.Append(unimod);
+                        builder.Append(modName);
 
                         nrModifications++;
                     }

@@ -80,11 +80,11 @@ namespace MSAna.Utils
             return stringWriter.ToString();
         }
 
-        public PeptideAcid(char aacode, IEnumerable<Modification> unimods)
+        public PeptideAcid(char aacode, IEnumerable<Modification> modifications)
         {
             AminoAcid = AminoAcid.GetAA(aacode);
             Modifications = new List<Modification>();
-            foreach (Modification mod in unimods)
+            foreach (Modification mod in modifications)
             {
                 Modifications.Add(mod);
             }

@@ -28,10 +28,9 @@ namespace MSAna.Utils
                 BinomialCoefTable[0] = new double[] { 1 };
                 for (int i = 1; i <= NMax; i++)
                 {
-                    int b = i;
-                    BinomialCoefTable[i] = new double[b + 1];
+                    BinomialCoefTable[i] = new double[i + 1];
                     BinomialCoefTable[i][0] = 1;
-                    for (int j = 1; j <= b; j++)
+                    for (int j = 1; j <= i; j++)
                     {
                         // Builds C(i,j) = C(i-1,j-1) * i / j; for example C(4,2) = C(3,1) * 4 / 2
                         // = 6. Values are doubles, so large rows are approximate.
@@ -120,20 +119,19 @@ namespace MSAna.Utils
             // With no matches the result is 1. massesA must not be empty, because First and Last
             // would throw.
             if (matches < 1) return 1;
-            double matchProb = -1;
             var lowerBound = ChemicalUtils.CalculateLowerBound(massesA.First(), tolerance);
             var upperBound = ChemicalUtils.CalculateUpperBound(massesA.Last(), tolerance);
-            matchProb = CalculateCoveredMassArea(lowerBound, upperBound, massesB, tolerance) / (upperBound - lowerBound);
+            double matchProb = CalculateCoveredMassArea(lowerBound, upperBound, massesB, tolerance) / (upperBound - lowerBound);
             int trials = massesA.Count;
 
-            double pow = 1 - matchProb;
+            double missProb = 1 - matchProb;
             // Each term C(n,i) p^i (1-p)^(n-i) is taken in logs, so a first term that underflows
             // does not end the sum while later terms are large.
             for (int i = matches; i <= trials; i++)
             {
-                double combis = CalculateBinomialCoefficient(trials, i);
+                double coefficient = CalculateBinomialCoefficient(trials, i);
 
-                p += Math.Exp(Math.Log(combis) + i * Math.Log(matchProb) + (trials - i) * Math.Log(pow));
+                p += Math.Exp(Math.Log(coefficient) + i * Math.Log(matchProb) + (trials - i) * Math.Log(missProb));
             }
 
             // Out-of-range or NaN results become 1, and an exact 0 becomes double.Epsilon, so
@@ -262,17 +260,17 @@ namespace MSAna.Utils
                 usePermutation = false;
             if (usePermutation)
             {
-                var tmp = SortAndCount(rankB.ToList()).Item1;
-                p = KendallTauTable[n][tmp];
+                var inversions = SortAndCount(rankB.ToList()).Item1;
+                p = KendallTauTable[n][inversions];
             }
             else
             {
                 double tauB = CalculateKendallTauB(rankA, rankB);
 
                 //calculate the actual value of the parameter of the normal distribution
-                double σ = 2.0 * (2.0 * n + 5.0) / (9.0 * n * (n - 1.0));
+                double variance = 2.0 * (2.0 * n + 5.0) / (9.0 * n * (n - 1.0));
 
-                p = 1 - NormalCDF(tauB / Math.Sqrt(σ));
+                p = 1 - NormalCDF(tauB / Math.Sqrt(variance));
             }
 
             if (p < 0 || p > 1 || double.IsNaN(p))
@@ -301,8 +299,7 @@ namespace MSAna.Utils
             var Merging = MergeAndCount(leftMerge.Item2, rightMerge.Item2);
 
             //recursion step; The wysiwyg c# version of a recursive function call to solve the problem
-            var returnList = new Tuple<int, List<int>>(leftMerge.Item1 + rightMerge.Item1 + Merging.Item1, Merging.Item2);
-            return returnList; //of the order O(n Log(n))
+            return new Tuple<int, List<int>>(leftMerge.Item1 + rightMerge.Item1 + Merging.Item1, Merging.Item2); //of the order O(n Log(n))
         }
 
         private static Tuple<int, List<int>> MergeAndCount(List<int> lefty, List<int> righty)
@@ -330,8 +327,7 @@ namespace MSAna.Utils
                 outvector.AddRange(lefty);
             if (righty.Count > 0)
                 outvector.AddRange(righty);
-            var returnPair = new Tuple<int, List<int>>(inversions, outvector);
-            return returnPair;
+            return new Tuple<int, List<int>>(inversions, outvector);
         }
 
         ///<summary> Calculates Kendall's τ_b by comparing all pairs of both rank lists.</summary>
@@ -386,13 +382,13 @@ namespace MSAna.Utils
                 else
                     dictionary[vector[i]]++;
             }
-            double someSum = 0;
+            double tiedPairs = 0;
             foreach (var item in dictionary)
             {
                 if (item.Value > 1)
-                    someSum += item.Value * (item.Value - 1) / 2;
+                    tiedPairs += item.Value * (item.Value - 1) / 2;
             }
-            return someSum;
+            return tiedPairs;
         }
 
         ///<summary>This is the cumulative distribution function for the standard normal distribution (the error function is used, hence calls System.math

@@ -8,8 +8,8 @@ namespace MSAna.Utils
         public string Unit { get; set; }
         public double Value { get; set; }
 
-        public Tolerance(double val, string un) {
-            this.Unit = un;
+        public Tolerance(double val, string unit) {
+            this.Unit = unit;
             this.Value = val;
         }
 
