@@ -1058,17 +1058,17 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                     // set.
                     if (limit)
                     {
-                        bool anna = false;
+                        bool isLimitSite = false;
                         char c = site.AminoAcid.OneLetterCode;
                         for (int i2 = 0; i2 < limitSiteArray.Length; i2++)
                         {
                             if (c == limitSiteArray[i2])
                             {
-                                anna = true;
+                                isLimitSite = true;
                                 break;
                             }
                         }
-                        if (!anna)
+                        if (!isLimitSite)
                             continue;
                     }
 
@@ -1230,8 +1230,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
             SpectrumLibraryData libDat = new SpectrumLibraryData();
 
             // SEARCH
-            List<Result> results = new List<Result>();
-            results = search.Search();
+            List<Result> results = search.Search();
 
             queryDatabaseAccessor.CloseConnection();
 
@@ -1294,12 +1293,12 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                         psm.AddScore("matchedIons", r.MatchedIons[i].Item1);
 
                         // some modification stuff
-                        PeptideAcid[] fasta = r.Peptides[i];
-                        for (int ii = 0; ii < fasta.Length; ii++)
+                        PeptideAcid[] peptide = r.Peptides[i];
+                        for (int ii = 0; ii < peptide.Length; ii++)
                         {
-                            if (fasta[ii].HasModification())
+                            if (peptide[ii].HasModification())
                             {
-                                List<Modification> mods = fasta[ii].Modifications;
+                                List<Modification> mods = peptide[ii].Modifications;
                                 Modification mod = null;
                                 for (int k = 0; k < mods.Count; k++)
                                 {
@@ -1318,7 +1317,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                                             psm.AddTerminalModification(nTermMod);
                                         }
                                     }
-                                    else if (ii == fasta.Length - 1)
+                                    else if (ii == peptide.Length - 1)
                                     {
                                         if (uniModCterm.TryGetValue(unimod, out DiscovererID))
                                         {
@@ -1349,7 +1348,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                         var protById = new Dictionary<int, FastaFileEntry>();
                         foreach (String proth in r.Proteins[i])
                         {
-                            string newprothead = ChemicalUtils.ExtractAccession(string.Copy(proth));
+                            string newprothead = ChemicalUtils.ExtractAccession(proth);
                             // The pseudo-protein takes the peptide itself as its sequence and
                             // names its source library. This is how library proteins appear when
                             // no FASTA mapping applies.
@@ -1567,23 +1566,23 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
         {
             // GetOrCreate makes this safe to call once per batch; the columns are created on the
             // first call and reused after.
-            var sscp = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, int>(
+            var searchSpaceColumn = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, int>(
                                                                                this.ProcessingNodeInfo, base.WorkflowID, "Search Space", Thermo.Magellan.EntityDataFramework.GridVisibility.Visibility_high,
                                                                                "MSAna_Search_Space", PlotType.number_integer, "0", Thermo.Magellan.EntityDataFramework.GridCellHAlign.Right);
-            var pflfn = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, string>(
+            var libraryFileColumn = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, string>(
                                                                                this.ProcessingNodeInfo, base.WorkflowID, "Library File", Thermo.Magellan.EntityDataFramework.GridVisibility.Visibility_high,
                                                                                "MSAna_Library_File", PlotType.category, "0", Thermo.Magellan.EntityDataFramework.GridCellHAlign.Right);
-            var pfls = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, int>(
+            var libraryScanColumn = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, int>(
                                                                                this.ProcessingNodeInfo, base.WorkflowID, "Library Scan", Thermo.Magellan.EntityDataFramework.GridVisibility.Visibility_high,
                                                                                "MSAna_Library_Scan", PlotType.number_integer, "0", Thermo.Magellan.EntityDataFramework.GridCellHAlign.Right);
-            var pis = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, bool>(
+            var syntheticColumn = base.ProcessingServices.EntityDataStorageService.GetOrCreateNodeInstanceProperty<TargetOrDecoyPeptideMatch, bool>(
                                                                                this.ProcessingNodeInfo, base.WorkflowID, "Synthetic", Thermo.Magellan.EntityDataFramework.GridVisibility.Visibility_high,
                                                                                "MSAna_Synthetic_Flag", PlotType.category, "0", Thermo.Magellan.EntityDataFramework.GridCellHAlign.Right);
 
-            base.ProcessingServices.EntityDataStorageService.UpdateItems(sscp, base.WorkflowID, searchSpaceCustomDataDict);
-            base.ProcessingServices.EntityDataStorageService.UpdateItems(pflfn, base.WorkflowID, libraryFileCustomDataDict);
-            base.ProcessingServices.EntityDataStorageService.UpdateItems(pfls, base.WorkflowID, libraryScanCustomDataDict);
-            base.ProcessingServices.EntityDataStorageService.UpdateItems(pis, base.WorkflowID, syntheticSpectrumCustomDataDict);
+            base.ProcessingServices.EntityDataStorageService.UpdateItems(searchSpaceColumn, base.WorkflowID, searchSpaceCustomDataDict);
+            base.ProcessingServices.EntityDataStorageService.UpdateItems(libraryFileColumn, base.WorkflowID, libraryFileCustomDataDict);
+            base.ProcessingServices.EntityDataStorageService.UpdateItems(libraryScanColumn, base.WorkflowID, libraryScanCustomDataDict);
+            base.ProcessingServices.EntityDataStorageService.UpdateItems(syntheticColumn, base.WorkflowID, syntheticSpectrumCustomDataDict);
         }
 
         /// <summary>
@@ -1880,31 +1879,31 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
 
             currentSpec.UnchargedPrecursor = ChemicalUtils.CalculateUnchargedMass(currentSpec.PrecursorMZ, currentSpec.Charge, true);
 
-            Dictionary<int, double> dictionary = new Dictionary<int, double>();
+            Dictionary<int, double> peaks = new Dictionary<int, double>();
             
 
-            SortedSet<double> planeSet = new SortedSet<double>();
+            SortedSet<double> masses = new SortedSet<double>();
 
             // Peaks that fall into the same index bin are summed, and only the first m/z of each
             // bin is kept in Masses. Masses can therefore hold fewer values than PeakCentroids.
             for (int i = 0; i < currentSpectrum.PeakCentroids.Count; i++) //buildup charged dictionary
             {
                 double mz = currentSpectrum.PeakCentroids[i].Position;
-                double intensity = (double)currentSpectrum.PeakCentroids[i].Intensity;
+                double intensity = currentSpectrum.PeakCentroids[i].Intensity;
                 int index = ChemicalUtils.CalculateIndex(mz);
-                if (dictionary.ContainsKey(index))
+                if (peaks.ContainsKey(index))
                 {
-                    dictionary[index] += currentSpectrum.PeakCentroids[i].Intensity;
+                    peaks[index] += currentSpectrum.PeakCentroids[i].Intensity;
                 }
                 else
                 {
-                    dictionary.Add(index, intensity);
-                    planeSet.Add(mz);
+                    peaks.Add(index, intensity);
+                    masses.Add(mz);
                 }
             }
 
-            currentSpec.Peaks = dictionary;
-            currentSpec.Masses = planeSet;
+            currentSpec.Peaks = peaks;
+            currentSpec.Masses = masses;
 
             return currentSpec;
         }

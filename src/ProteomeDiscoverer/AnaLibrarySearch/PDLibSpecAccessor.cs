@@ -76,7 +76,7 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
         {
             // Results are keyed by ReferenceSpectrumId; Add throws if the stored spectra repeat an
             // ID.
-            Dictionary<long, AnnotatedSpectrum> fecthed = new Dictionary<long, AnnotatedSpectrum>();
+            Dictionary<long, AnnotatedSpectrum> fetched = new Dictionary<long, AnnotatedSpectrum>();
             // Reads at most spectraNumber spectra from the start of the library, so IDs beyond
             // that count are never returned.
             foreach(ReferenceMassSpectrum spectrum in dataAccess.GetFirstNReferenceSpectra(library, spectraNumber))
@@ -86,26 +86,26 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
                 // each time; pass a materialised collection.
                 if(IDs.Contains(id))
                 {
-                    fecthed.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum.ReferenceSpectrumId, spectrum));
+                    fetched.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum.ReferenceSpectrumId, spectrum));
                     // Stops reading once every requested ID is found; duplicate IDs in the input
                     // keep the counts unequal, so the whole range is then scanned.
-                    if (fecthed.Keys.Count().Equals(IDs.Count()))
-                        return fecthed;
+                    if (fetched.Keys.Count().Equals(IDs.Count()))
+                        return fetched;
                 }
             }
             // Requested IDs that were not found are simply absent from the result, with no error.
-            return fecthed;            
+            return fetched;            
         }
 
         public IDictionary<long, AnnotatedSpectrum> FetchAllSpectra()
         {
-            Dictionary<long, AnnotatedSpectrum> fecthed = new Dictionary<long, AnnotatedSpectrum>();
+            Dictionary<long, AnnotatedSpectrum> fetched = new Dictionary<long, AnnotatedSpectrum>();
             foreach (ReferenceMassSpectrum spectrum in dataAccess.GetFirstNReferenceSpectra(library, spectraNumber))
             {
                 long id = spectrum.ReferenceSpectrumId;
-                fecthed.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum.ReferenceSpectrumId, spectrum));
+                fetched.Add(id, AnaLibrarySearch.GetSpectrumFromMassSpectrum(spectrum.ReferenceSpectrumId, spectrum));
             }
-            return fecthed;
+            return fetched;
 
         }
 

@@ -7,39 +7,39 @@ namespace ProteomeDiscoverer.AnaLibrarySearch
 {
     /// <summary>
     /// Adapts the search engine's ILogger calls onto the host node's message log and progress
-    /// display; every method forwards to the engine passed in, so it must be non-null.
+    /// display; every method forwards to the node passed in, so it must be non-null.
     /// </summary>
     internal class PDLogger : ILogger {
 
-        private AnaLibrarySearch engine;
+        private AnaLibrarySearch node;
 
-        public PDLogger(AnaLibrarySearch engine) {
-            this.engine = engine;
+        public PDLogger(AnaLibrarySearch node) {
+            this.node = node;
         }
         public void Debug(string msg) {
-            engine.SendAndLogVerboseMessage(MessageLevel.Debug, msg);
+            node.SendAndLogVerboseMessage(MessageLevel.Debug, msg);
         }
 
         public void Info(string msg) {
             // Info uses the plain log call, unlike the levelled verbose calls.
-            engine.SendAndLogMessage(msg);
+            node.SendAndLogMessage(msg);
         }
 
         public void Warn(string msg) {
-            engine.SendAndLogVerboseMessage(MessageLevel.Warning, msg);
+            node.SendAndLogVerboseMessage(MessageLevel.Warning, msg);
 
         }
 
         public void Error(string msg) {
-            engine.SendAndLogVerboseMessage(MessageLevel.Error, msg);
+            node.SendAndLogVerboseMessage(MessageLevel.Error, msg);
         }
         public void Temp(string msg) {
-            engine.SendAndLogTemporaryMessage(msg);
+            node.SendAndLogTemporaryMessage(msg);
         }
 
         public void Progress(string msg, double fraction) {
             // Argument order is swapped: the host takes the fraction first, then the message.
-            engine.ReportSingleStepProgress(fraction, msg);
+            node.ReportSingleStepProgress(fraction, msg);
         }
     }
 }
