@@ -1137,8 +1137,8 @@ namespace MSAna.ProteomeDiscoverer
         {
             // The percentage string, such as "75%", becomes 0.75 and limits how many cores the
             // search engine uses.
-            var youvee = GetRatio(usedPercantageCores);
-            var msana = new MSAna.Core.MSAna(queryDatabaseAccessor, isDecoySearch ? decoyDatabaseAccessor : targetDatabaseAccessor, parameters, tokenSource.Token, youvee);
+            var usedCoresRatio = GetRatio(usedPercantageCores);
+            var msana = new MSAna.Core.MSAna(queryDatabaseAccessor, isDecoySearch ? decoyDatabaseAccessor : targetDatabaseAccessor, parameters, tokenSource.Token, usedCoresRatio);
             var results = msana.Search().ToList();
             return results;
         }
