@@ -529,18 +529,18 @@ namespace MSAna.Core
                 result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.y, i, (byte)(acids.Length - 1), 1, 0), nch, c13));
 
                 //x-Ion
-                bool written = false;
+                bool hasPhospho = false;
                 foreach (PeptideAcid pa in ysub)
                 {
                     if (pa.HasModification(Modification.PSI_MOD.Phospho))
                     {
-                        written = true;
+                        hasPhospho = true;
                         break;
                     }
                 }
                 // An x ion for the same span is generated only if some residue in that span is
                 // phosphorylated.
-                if (written) result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.x, i, (byte)(acids.Length - 1), (byte)1, 0), nch, c13));
+                if (hasPhospho) result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.x, i, (byte)(acids.Length - 1), (byte)1, 0), nch, c13));
             }
 
             // c-Ion
