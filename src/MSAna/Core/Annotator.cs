@@ -484,10 +484,10 @@ namespace MSAna.Core
                     // The a2 ion is skipped when either of the first two residues is a C carrying
                     // the C3H5NS modification.
                     if (!(acids[1].HasModification(Modification.PSI_MOD.C3H5NS) && acids[1].AminoAcid.Code == 'C') && !(acids[2].HasModification(Modification.PSI_MOD.C3H5NS) && acids[2].AminoAcid.Code == 'C'))
-                        result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.a, 0, i, (byte)1, 0), nch, c13));
+                        result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.a, 0, i, 1, 0), nch, c13));
                 }
                 else
-                    result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.a, 0, i, (byte)1, 0), nch, c13));
+                    result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.a, 0, i, 1, 0), nch, c13));
 
                 // b-Ion [0,i]
                 if (i == 1)
@@ -498,10 +498,10 @@ namespace MSAna.Core
                         result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.b, 0, i, 1, 0), nch, c13));
 
                     if (acids[1].HasModification(Modification.PSI_MOD.C3H5NS) && (acids[1].AminoAcid.Code == 'M' || acids[1].AminoAcid.Code == 'S' || acids[1].AminoAcid.Code == 'A'))
-                        result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.b, 0, i, (byte)1, 0), nch, c13));
+                        result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.b, 0, i, 1, 0), nch, c13));
                 }
                 else
-                    result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.b, 0, i, (byte)1, 0), nch, c13));
+                    result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.b, 0, i, 1, 0), nch, c13));
 
                 //internal fragments and internal immonium ions [j,i]
                 if (i > 2)
@@ -540,12 +540,12 @@ namespace MSAna.Core
                 }
                 // An x ion for the same span is generated only if some residue in that span is
                 // phosphorylated.
-                if (hasPhospho) result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.x, i, (byte)(acids.Length - 1), (byte)1, 0), nch, c13));
+                if (hasPhospho) result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.x, i, (byte)(acids.Length - 1), 1, 0), nch, c13));
             }
 
             // c-Ion
             if (acids[2].AminoAcid.Code.Equals('Q') || acids[2].AminoAcid.Code.Equals('N'))
-                result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.c, 0, 1, (byte)1, 0), nch, c13));
+                result.UnionWith(GetFannedIons(new PeakAnnotation(Ion.c, 0, 1, 1, 0), nch, c13));
 
             result.TrimExcess();
 
