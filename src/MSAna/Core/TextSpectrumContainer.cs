@@ -153,8 +153,8 @@ namespace MSAna.Core
                             break;
                         }
                         List<AnnotatedSpectrum> spectra = currParser.ParseSpectra(BATCH_SIZE, out int lastRead);
-                        foreach (AnnotatedSpectrum spec in spectra)
 
+                        foreach (AnnotatedSpectrum spec in spectra)
                         {
                             // Add waits while a bounded collector is full. Cancellation, or the
                             // collector being completed meanwhile, ends the stream silently.
