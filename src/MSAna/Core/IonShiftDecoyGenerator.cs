@@ -39,11 +39,11 @@ namespace MSAna.Core
         List<Task> outputTasks;
 
         //Data queue setting
-        BlockingCollection<Tuple<long, Spectrum>> InputQueueLib = new BlockingCollection<Tuple<long, Spectrum>>();
+        BlockingCollection<Tuple<long, Spectrum>> InputQueueLib;
 
-        BlockingCollection<AnnotatedSpectrum> OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
+        BlockingCollection<AnnotatedSpectrum> OutputQueueLib;
 
-        BlockingCollection<string> OutputQueueCsv = new BlockingCollection<string>();
+        BlockingCollection<string> OutputQueueCsv;
 
         //The constructor of ion shift decoy generator
         public IonShiftDecoyGenerator(Tolerance fragmentTolerance) {

@@ -39,9 +39,9 @@ namespace MSAna.Core
 
         Task outputTask;
 
-        BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>> InputQueueLib = new BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>>();
+        BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>> InputQueueLib;
 
-        BlockingCollection<AnnotatedSpectrum> OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
+        BlockingCollection<AnnotatedSpectrum> OutputQueueLib;
 
         /// <summary>
         /// When performPeakShift is true, the fragment peaks are replaced by the partner's peaks

@@ -32,9 +32,9 @@ namespace MSAna.Core
 
         public static String DECOY_IDENTIFIER = "DECOY_";
 
-        private BlockingCollection<Tuple<long, Spectrum>> InputQueueLib = new BlockingCollection<Tuple<long, Spectrum>>();
-        private BlockingCollection<AnnotatedSpectrum> OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
-        private BlockingCollection<String> OutputQueueCsv = new BlockingCollection<string>();
+        private BlockingCollection<Tuple<long, Spectrum>> InputQueueLib;
+        private BlockingCollection<AnnotatedSpectrum> OutputQueueLib;
+        private BlockingCollection<String> OutputQueueCsv;
 
         private string pathToWriteLib;
         private string pathToWriteCsv;

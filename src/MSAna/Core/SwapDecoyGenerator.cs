@@ -34,8 +34,8 @@ namespace MSAna.Core
         private Task processTask;
 
         private Task outputTask;
-        private BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>> InputQueueLib = new BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>>();
-        private BlockingCollection<AnnotatedSpectrum> OutputQueueLib = new BlockingCollection<AnnotatedSpectrum>();
+        private BlockingCollection<Tuple<AnnotatedSpectrum, AnnotatedSpectrum>> InputQueueLib;
+        private BlockingCollection<AnnotatedSpectrum> OutputQueueLib;
 
         /// <summary>
         /// Default constructor.
